@@ -560,7 +560,7 @@ namespace SOLNOTEC.Devices
 
             var setModif = new HashSet<CrestronHomeRoom>();                         // List of modified rooms
 
-            // Room availability before any update, compared after Refresh below.
+            // Room availability before any update, compared after setAvailable below.
             var dicIsAvailable = Rooms.ToDictionary(room => room, room => room.isAvailable);
 
             foreach (var jsonLight in jsonLights.lights)                            // for each jsonLight
@@ -600,7 +600,7 @@ namespace SOLNOTEC.Devices
 
                 // Update current lights
 
-                bool isAvailable = !string.Equals(jsonLight.connectionStatus, "CONNECTED", StringComparison.OrdinalIgnoreCase);
+                bool isAvailable = string.Equals(jsonLight.connectionStatus, "CONNECTED", StringComparison.OrdinalIgnoreCase);
 
                 // Compared before assigning. Uninitialized lights count as changes, so the first
                 // load reports every room that has lights.
@@ -618,7 +618,7 @@ namespace SOLNOTEC.Devices
             // room it left as well.
             foreach (var roomNext in Rooms)
             {
-                roomNext.Refresh();
+                roomNext.setAvailable();
 
                 if (dicIsAvailable[roomNext] != roomNext.isAvailable)
                     setModif.Add(roomNext);
@@ -702,7 +702,7 @@ namespace SOLNOTEC.Devices
 
                 // Update current shades
 
-                bool isAvailable = !string.Equals(jsonShade.connectionStatus, "CONNECTED", StringComparison.OrdinalIgnoreCase);
+                bool isAvailable = string.Equals(jsonShade.connectionStatus, "CONNECTED", StringComparison.OrdinalIgnoreCase);
 
                 if (shadeNext.Position != jsonShade.position || shadeNext.isAvailable != isAvailable || !shadeNext.isInitialized)
                     setModif.Add(roomNext);
@@ -715,7 +715,7 @@ namespace SOLNOTEC.Devices
 
             foreach (var roomNext in Rooms)
             {
-                roomNext.Refresh();
+                roomNext.setAvailable();
 
                 if (dicIsAvailable[roomNext] != roomNext.isAvailable)
                     setModif.Add(roomNext);
@@ -842,7 +842,7 @@ namespace SOLNOTEC.Devices
                         foreach (var shade in room.Shades)
                             shade.isAvailable = false;
 
-                        room.Refresh();
+                        room.setAvailable();
                     }
 
                     // Return changed rooms
@@ -870,7 +870,8 @@ namespace SOLNOTEC.Devices
             if (jsonState == null)
                 return;
 
-            if (string.Equals(jsonState.status, "ERROR", StringComparison.OrdinalIgnoreCase))
+            // A success status stays silent; any other status is reported.
+            if (string.Equals(jsonState.status, "success", StringComparison.OrdinalIgnoreCase))
                 return;
 
             // A null errorDevices yields empty text.

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SOLNOTEC.SDK.Extension;
+using static SOLNOTEC.SDK.Extension.CPLLCSDKExtensionBase;
 
 namespace SOLNOTEC.SDK.Device
 {

@@ -345,7 +345,7 @@ namespace SOLNOTEC.SDK.Host
             return handleApplyConfigurationItemsReturn();
         }
         // Establishes the configuration steps.
-        protected void establishConfiguration(DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc func)
+        protected override void establishConfiguration(DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc func)
         {
             onConsole?.Invoke("establishConfiguration");
 
