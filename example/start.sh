@@ -5,7 +5,7 @@ cd "$(dirname "$0")/.."
 grep -qw CHOSCRESTRON /etc/hosts || echo "127.0.0.1 CHOSCRESTRON" >> /etc/hosts
 dotnet build stubs/Servers/Servers.csproj -v q -nologo >/dev/null
 dotnet build example/Example.csproj -v q -nologo >/dev/null
-dotnet stubs/Servers/bin/Debug/net10.0/Servers.dll >"${TMPDIR:-/tmp}/standins.log" 2>&1 &
+dotnet stubs/Servers/bin/Debug/net10.0/Servers.dll &
 servers=$!
 trap 'kill $servers 2>/dev/null' EXIT
 sleep 3

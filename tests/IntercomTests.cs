@@ -117,22 +117,23 @@ namespace Tests
             Assert.Equal(2, updates);
         }
 
+        private static ConfigurationItemErrors applyConnection(Extension ext, string pass) => ext.ConfigurationController.ApplyConfigurationItems(
+            DataDrivenConfigurationController.ApplyConfigurationAction.Apply, "connection", new Dictionary<string, DriverEntityValue?>
+            {
+                ["address"] = new DriverEntityValue("127.0.0.1"), ["httpPort"] = new DriverEntityValue((long)Port),
+                ["username"] = new DriverEntityValue("admin"), ["password"] = new DriverEntityValue(pass),
+            });
+
         [Fact]
         public void Extension_RefusedLoginMarksTheStep_LinkedIntercomRaisesEvents_DisposeUnsubscribes()
         {
             var ext = new Extension(new DriverControllerCreationArgs(), new DriverImplementationResources());
             var raised = new List<string>();
             ext.EventRaised += id => { lock (raised) raised.Add(id); };
-            ConfigurationItemErrors apply(string pass) => ext.ConfigurationController.ApplyConfigurationItems(
-                DataDrivenConfigurationController.ApplyConfigurationAction.Apply, "connection", new Dictionary<string, DriverEntityValue?>
-                {
-                    ["address"] = new DriverEntityValue("127.0.0.1"), ["httpPort"] = new DriverEntityValue((long)Port),
-                    ["username"] = new DriverEntityValue("admin"), ["password"] = new DriverEntityValue(pass),
-                });
             try
             {
-                Assert.Contains("password", apply("wrong").Errors.Keys);
-                Assert.Null(apply("2n"));
+                Assert.Contains("password", applyConnection(ext, "wrong").Errors.Keys);
+                Assert.Null(applyConnection(ext, "2n"));
                 Assert.True(StandIn.QueueEvent(Port, "CallProgress", "{\"progressInfo\":\"Ringing\"}"));
                 Assert.True(StandIn.WaitFor(() => { lock (raised) return raised.Contains(SOLNOTECTwoN.evDoorbell); }, 10));
             }
@@ -141,6 +142,28 @@ namespace Tests
                 ext.Dispose();
             }
             Assert.True(StandIn.WaitFor(() => !StandIn.QueueEvent(Port, "AccessGranted", "{}", 0), 10));
+        }
+
+        [Fact]
+        public void Extension_LinkWhileTheIntercomIsDown_IsRetriedUntilItAnswers()
+        {
+            StandIn.Stop(app);
+            app = null;
+            var ext = new Extension(new DriverControllerCreationArgs(), new DriverImplementationResources());
+            try
+            {
+                // Nothing answers, so the login cannot be checked and the link fails.
+                Assert.Null(applyConnection(ext, "2n"));
+                Thread.Sleep(3000);
+                app = IntercomStandIn.Start(Port, "admin", "2n");
+                Assert.False(StandIn.QueueEvent(Port, "AccessGranted", "{}", 5));
+                // The reconnect poller runs the link again after its first interval of 60 s.
+                Assert.True(StandIn.QueueEvent(Port, "AccessGranted", "{}", 90));
+            }
+            finally
+            {
+                ext.Dispose();
+            }
         }
     }
 }

@@ -228,6 +228,8 @@ namespace StandIns
                 JsonObject reply;
                 lock (seed)
                     reply = handle(ctx, args, id);
+                if (command != "/config/editor/get" && command != "/config/editor/device/id/")
+                    Console.WriteLine($"Crestron Home: {command} {args.ToJsonString()} -> {reply.ToJsonString()}");
                 ctx.Response.ContentType = "application/json";
                 await ctx.Response.WriteAsync(reply.ToJsonString());
             }

@@ -103,6 +103,7 @@ namespace StandIns
                     }
                     triggers[n]++;
                 }
+                Console.WriteLine($"2N intercom: switch {n} {request.Query[key]}");
                 return Ok(null);
             });
 
