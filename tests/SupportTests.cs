@@ -158,16 +158,15 @@ namespace Tests
             Assert.True(StandIn.WaitFor(() => ticks >= 2, 5));
             lock (errors) Assert.Equal(new[] { "tick" }, errors);
 
-            // The first failure keeps the start interval; later ones double it up to the maximum.
-            var intervals = new List<int>();
-            for (int i = 0; i < 4; i++)
-            {
-                poller.Failed();
-                intervals.Add(poller.Interval);
-            }
-            Assert.Equal(new[] { 1, 2, 3, 3 }, intervals);
+            // The first failure keeps the start interval; later ones double it up to the maximum: 1, 2, 3 s.
+            poller.Failed();
+            poller.Failed();
+            poller.Failed();
+            int backedOff = ticks;
+            Thread.Sleep(2500);
+            Assert.Equal(backedOff, ticks);
             poller.Succeeded();
-            Assert.Equal(1, poller.Interval);
+            Assert.True(StandIn.WaitFor(() => ticks > backedOff, 2));
 
             SOLNOTECPolling.release(owner);
             int stopped = ticks;

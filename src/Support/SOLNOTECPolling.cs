@@ -102,14 +102,6 @@ namespace SOLNOTEC.Support
             }
         }
 
-        /// <summary>
-        /// Seconds until the next tick, as backed off.
-        /// </summary>
-        public int Interval
-        {
-            get { lock (locker) { return interval; } }
-        }
-
         private void schedule()
         {
             if (!disposed)
