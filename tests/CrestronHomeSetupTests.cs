@@ -63,6 +63,9 @@ namespace Tests
             Assert.False(setup.deviceExists("nope"));
             Assert.Equal("Entry", setup.roomOfManagedDevice("2N-1"));
             Assert.Null(setup.roomOfManagedDevice("nope"));
+            // The controller's error object fails the call and is reported.
+            Assert.False(setup.removeDevice("nope"));
+            Assert.Contains(errors, e => e.Contains("failed with error 404:Unknown device nope"));
 
             setup.Link("127.0.0.1", "admin", "wrong");
             Assert.Null(setup.deviceExists("2N-1"));

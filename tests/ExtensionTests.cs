@@ -106,14 +106,14 @@ namespace Tests
         }
 
         [Fact]
-        public void Buttons_EmptyAddressLinksNothing_NonNumericCameraIsLogged()
+        public void Buttons_EmptyAddressLinksNothing_CameraValuePicksTheSwitch_NonNumberIsLogged()
         {
             intercom = IntercomStandIn.Start(IntercomPort, "admin", "2n");
             var ext = start();
             var c = ext.ConfigurationController;
 
             Assert.Null(apply(c, "connection", ("address", ""), ("httpPort", (long)IntercomPort), ("username", "admin"), ("password", "2n")));
-            Assert.Null(apply(c, "extension", ("SwitchScreens1", "Door"), ("SwitchScreens2", "Gate, Main, two")));
+            Assert.Null(apply(c, "extension", ("SwitchScreens1", "Door"), ("SwitchScreens2", "Gate, Main, two"), ("SwitchScreens3", "Gate, Main, 2")));
 
             // Nothing is linked, so the press (camera 1 from the empty value) is refused.
             Assert.True(ext.InvokeAction("SwitchScreens1"));
@@ -126,6 +126,9 @@ namespace Tests
             // With the address the intercom is linked and the press reaches switch 1.
             Assert.Null(apply(c, "connection", ("address", "127.0.0.1")));
             Assert.True(StandIn.WaitFor(() => { ext.InvokeAction("SwitchScreens1"); return StandIn.Triggers(IntercomPort, 1) > 0; }, 15));
+            // Button 3's Camera value picks switch 2.
+            Assert.True(ext.InvokeAction("SwitchScreens3"));
+            Assert.True(StandIn.WaitFor(() => StandIn.Triggers(IntercomPort, 2) == 1, 10));
         }
 
         private class Owner : CPLLCSDKExtension
