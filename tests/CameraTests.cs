@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK;
 using Crestron.DeviceDrivers.SDK.EntityModel;
 using Microsoft.AspNetCore.Builder;
@@ -45,8 +43,7 @@ namespace Tests
 
         private ConfigurationItemErrors apply(string step, params (string, object)[] items)
         {
-            return ext.ConfigurationController.ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction.Apply, step,
-                items.ToDictionary(i => i.Item1, i => (DriverEntityValue?)new DriverEntityValue(i.Item2)));
+            return ExtensionTests.apply(ext.ConfigurationController, step, items);
         }
 
         private string camera(string password)

@@ -52,7 +52,7 @@ namespace Tests
             return ext;
         }
 
-        private static ConfigurationItemErrors apply(DataDrivenConfigurationController controller, string step, params (string, object)[] items)
+        internal static ConfigurationItemErrors apply(DataDrivenConfigurationController controller, string step, params (string, object)[] items)
         {
             return controller.ApplyConfigurationItems(ApplyAction.Apply, step, items.ToDictionary(i => i.Item1, i => (DriverEntityValue?)new DriverEntityValue(i.Item2)));
         }
