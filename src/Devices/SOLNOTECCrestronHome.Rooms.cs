@@ -54,26 +54,7 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke($"{nameof(getLights)} {nameof(initial)} = {initial}");
 
-            var jsonLights = getJSON(web => web.getJSON<CrestronHomeJSONLights>("/lights", (int)ePreference.Full), "/lights", linkID);
-
-            if (jsonLights?.lights == null)
-                return false;
-
-            List<CrestronHomeRoom> rooms;
-
-            lock (_mutex)
-            {
-                if (linkID != _linkID)
-                    return false;
-
-                rooms = moveLights(jsonLights).Union(setShadeRooms()).ToList();
-            }
-
-            if (!initial)
-                foreach (var room in rooms)
-                    onUpdate?.Invoke(room);
-
-            return true;
+            return getDevices<CrestronHomeJSONLights>("/lights", json => json.lights != null, moveLights, initial, linkID);
         }
 
         /// <summary>
@@ -83,9 +64,18 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke($"{nameof(getShades)} {nameof(initial)} = {initial}");
 
-            var jsonShades = getJSON(web => web.getJSON<CrestronHomeJSONShades>("/shades", (int)ePreference.Full), "/shades", linkID);
+            return getDevices<CrestronHomeJSONShades>("/shades", json => json.shades != null, moveShades, initial, linkID);
+        }
 
-            if (jsonShades?.shades == null)
+        /// <summary>
+        /// Reads a device list and moves its devices into their rooms with move. False when the reply
+        /// has no list or the link changed meanwhile.
+        /// </summary>
+        private bool getDevices<T>(string call, Func<T, bool> hasList, Func<T, List<CrestronHomeRoom>> move, bool initial, int linkID) where T : class
+        {
+            var json = getJSON(web => web.getJSON<T>(call, (int)ePreference.Full), call, linkID);
+
+            if (json == null || !hasList(json))
                 return false;
 
             List<CrestronHomeRoom> rooms;
@@ -95,7 +85,7 @@ namespace SOLNOTEC.Devices
                 if (linkID != _linkID)
                     return false;
 
-                rooms = moveShades(jsonShades).Union(setShadeRooms()).ToList();
+                rooms = move(json).Union(setShadeRooms()).ToList();
             }
 
             if (!initial)
