@@ -9,7 +9,7 @@ namespace Tests
 {
     /// <summary>
     /// SOLNOTECCrestronHomeSetup (job 6) against the Crestron Home stand-in with its seed, reached as
-    /// 127.0.0.1 (login on ws port 49000, REST on the port the login names).
+    /// 127.0.0.1 (login on wss port 49000, REST on the port the login names).
     /// </summary>
     public class CrestronHomeSetupTests : IDisposable
     {
@@ -62,6 +62,8 @@ namespace Tests
             Assert.True(setup.deviceExists("2N-1"));
             Assert.False(setup.deviceExists("nope"));
             Assert.Equal("Entry", setup.roomOfManagedDevice("2N-1"));
+            // A device whose id differs from its managed id is found by the managed id.
+            Assert.Equal("Garage", setup.roomOfManagedDevice("kp-1"));
             Assert.Null(setup.roomOfManagedDevice("nope"));
             // The controller's error object fails the call and is reported.
             Assert.False(setup.removeDevice("nope"));
@@ -77,6 +79,8 @@ namespace Tests
         {
             var items = new Dictionary<string, string> { ["address"] = "127.0.0.1", ["httpPort"] = "8443" };
             Assert.Equal("2N-1", setup.managedIdOf(Manufacturer, Model, items));
+            // No constraints: manufacturer and model alone; the managed id, not the device's own id.
+            Assert.Equal("kp-1", setup.managedIdOf("crestron", "keypad", null));
             Assert.Null(setup.managedIdOf(Manufacturer, Model, new Dictionary<string, string> { ["address"] = "10.9.9.9" }));
             Assert.Empty(errors);
 

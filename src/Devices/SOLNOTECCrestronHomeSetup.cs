@@ -197,7 +197,7 @@ namespace SOLNOTEC.Devices
 				{
 					["device"] = id,
 				})?.ToString());
-			return sts != null ? sts == "true" : new bool?();
+			return sts != null ? string.Equals(sts, "true", StringComparison.OrdinalIgnoreCase) : new bool?();
 		}
 		/// <summary>
 		/// Return the room name of the given device
@@ -220,6 +220,7 @@ namespace SOLNOTEC.Devices
 		/// <returns>Managed device ID or null</returns>
 		public string managedIdOf(string manufacturer, string model, Dictionary<string, string> items)
 		{
+			items = items ?? new Dictionary<string, string>();
 			onConsole?.Invoke("=== SOLNOTECCrestronHomeSetup.deviceSearch(" + manufacturer + ", " + model + ", " + string.Join(",", items.Select(p => $"{p.Key}={p.Value}")));
 			return callApi("SOLNOTECCrestronHomeSetup.deviceSearch",
 				() => 
@@ -236,7 +237,7 @@ namespace SOLNOTEC.Devices
 						if (interfaces == null)
 							continue;
 						if (items.All(matcher => interfaces.OfType<JObject>().Any(item => text(item["managedId"]) == matcher.Key && text((item["details"] as JObject)?["value"]) == matcher.Value)))
-							devices.Add(text(device["id"]) ?? managedId);
+							devices.Add(managedId);
 					}
 					if (devices.Count > 1)
 						onError?.Invoke($"{nameof(managedIdOf)}() - {devices.Count} devices found for {manufacturer}: {model} constraints");
@@ -288,7 +289,7 @@ namespace SOLNOTEC.Devices
 			// Get a token from the WebSocket API. This allows access to the REST API.
 			string answer = null;
 			string error = null;
-			var mre = new System.Threading.ManualResetEvent(false);
+			var mre = new System.Threading.ManualResetEventSlim(false);
 			ws = new CPLLCWS();
 			ws.onConsole = onConsole;
 			ws.onException = onException;
@@ -313,9 +314,9 @@ namespace SOLNOTEC.Devices
 				error = message;
 				mre.Set();
 			};
-			ws.Link("ws://" + dHost + ":49000");
+			ws.Link("wss://" + dHost + ":49000");
 			ws.Open();
-			var received = mre.WaitOne(TimeSpan.FromSeconds(seconds));
+			var received = mre.Wait(TimeSpan.FromSeconds(seconds));
 			if (answer == null)
 			{
 				onError?.Invoke($"Cannot connect to CH WebSocket API {(received ? error : $"after {seconds}s")} to " + dHost + ":49000");
@@ -542,7 +543,7 @@ namespace SOLNOTEC.Devices
 		{
 			onConsole?.Invoke("=== SOLNOTECCrestronHomeSetup.roomOfManagedId(" + managedId);
 			var list = getDevices();
-			var device = list?.OfType<JObject>().FirstOrDefault(item => text(item["id"]) == managedId);
+			var device = list?.OfType<JObject>().FirstOrDefault(item => text(item["managedId"]) == managedId);
 			var room = text(device?["roomName"]);
 			if (!string.IsNullOrEmpty(room))
 				return room;

@@ -404,7 +404,7 @@ namespace SOLNOTEC.Devices {
                     if (mLink == null)
                         return false;
 
-                    reply0 = mLink.getJSON<TwoNReply<object>>(string.Format(@"{0}/control/out?sw{1}={2}", @"/api/switch/ctrl", number, Uri.EscapeDataString(action)), 1);
+                    reply0 = mLink.getJSON<TwoNReply<object>>(string.Format(@"{0}?switch={1}&action={2}", @"/api/switch/ctrl", number, Uri.EscapeDataString(action)), 1);
                     reply = CreateReply(mLink);
                 }
 

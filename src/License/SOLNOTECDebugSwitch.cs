@@ -196,7 +196,7 @@ namespace SOLNOTEC.License
 
         private void checkFlags(string b)
         {
-            CrestronConsole.PrintLine(driverModule + ": (v:" + b);
+            CrestronConsole.PrintLine(driverModule + ": (v:" + driverVersion + ") " + b);
         }
     }
 }

@@ -1,4 +1,4 @@
-// Stands in for a Crestron Home controller: the WebSocket login (plain ws, any path) and, on the HTTPS
+// Stands in for a Crestron Home controller: the WebSocket login (wss, any path) and, on the HTTPS
 // port its login reply names, the config-editor REST (/config/editor/..., /logout, also wrapped as
 // /chapi<id>/ {command, params}) over devices kept in memory, seeded from crestron-home.json. The CWS
 // REST (/cws/api) is added by Cws.Map.
@@ -23,7 +23,7 @@ namespace StandIns
     public static class CrestronHomeStandIn
     {
         /// <summary>
-        /// Starts the controller: WebSocket login on ws://127.0.0.1:wsPort, REST on https://127.0.0.1:httpsPort.
+        /// Starts the controller: WebSocket login on wss://127.0.0.1:wsPort, REST on https://127.0.0.1:httpsPort.
         /// seedPath null → crestron-home.json beside the program.
         /// </summary>
         public static WebApplication Start(int wsPort, int httpsPort, string user, string password, string cwsToken, string seedPath)
@@ -41,7 +41,7 @@ namespace StandIns
             var builder = Program.Builder();
             builder.WebHost.ConfigureKestrel(k =>
             {
-                k.Listen(IPAddress.Loopback, wsPort);
+                k.Listen(IPAddress.Loopback, wsPort, l => l.UseHttps(cert));
                 k.Listen(IPAddress.Loopback, httpsPort, l => l.UseHttps(cert));
             });
             var app = builder.Build();
@@ -182,11 +182,11 @@ namespace StandIns
                 return Params(new JsonObject { ["status"] = "ok" });
             };
 
-            // {device:id} → "true"/"false"; {type:driverId} → "ok" or why it cannot be added.
+            // {device:id} → true/false; {type:driverId} → "ok" or why it cannot be added.
             commands["/config/editor/none/exists"] = (ctx, body, id) =>
             {
                 if (body["device"] != null)
-                    return Params(find(body["device"].ToString()) != null ? "true" : "false");
+                    return Params(find(body["device"].ToString()) != null);
                 if (body["type"] != null)
                     return Params(drivers[body["type"].ToString()] is JsonObject ? "ok" : "Unknown driver " + body["type"]);
                 return Error(400, "Expected device or type");

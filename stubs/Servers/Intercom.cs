@@ -85,25 +85,25 @@ namespace StandIns
                 }).ToArray()),
             }));
 
-            app.MapGet("/api/switch/ctrl/control/out", (HttpRequest request) =>
+            app.MapGet("/api/switch/ctrl", (HttpRequest request) =>
             {
-                var key = request.Query.Keys.FirstOrDefault(k => k.StartsWith("sw"));
-                if (key == null)
+                if (string.IsNullOrEmpty(request.Query["switch"]))
                     return Error(11, "switch", "missing mandatory parameter");
-                if (!int.TryParse(key.Substring(2), out var n) || n < 1 || n > SwitchCount)
-                    return Error(12, key, "invalid parameter value");
+                if (!int.TryParse(request.Query["switch"], out var n) || n < 1 || n > SwitchCount)
+                    return Error(12, "switch", "invalid parameter value");
+                var action = request.Query["action"].ToString();
                 lock (triggers)
                 {
-                    switch (request.Query[key].ToString())
+                    switch (action)
                     {
                     case "trigger": break;
                     case "on": active[n] = true; break;
                     case "off": active[n] = false; break;
-                    default: return Error(12, key, "invalid parameter value");
+                    default: return Error(12, "action", "invalid parameter value");
                     }
                     triggers[n]++;
                 }
-                Console.WriteLine($"2N intercom: switch {n} {request.Query[key]}");
+                Console.WriteLine($"2N intercom: switch {n} {action}");
                 return Ok(null);
             });
 

@@ -49,7 +49,7 @@ namespace StandIns
             var intercom = IntercomStandIn.Start(int.Parse(o["intercomPort"]), o["intercomUser"], o["intercomPassword"]);
             Console.WriteLine($"2N intercom:           https://127.0.0.1:{o["intercomPort"]} (user {o["intercomUser"]}, password {o["intercomPassword"]})");
             var home = CrestronHomeStandIn.Start(int.Parse(o["homeWsPort"]), int.Parse(o["homePort"]), o["homeUser"], o["homePassword"], o["cwsToken"], o["seed"]);
-            Console.WriteLine($"Crestron Home login:   ws://127.0.0.1:{o["homeWsPort"]} (user {o["homeUser"]}, password {o["homePassword"]})");
+            Console.WriteLine($"Crestron Home login:   wss://127.0.0.1:{o["homeWsPort"]} (user {o["homeUser"]}, password {o["homePassword"]})");
             Console.WriteLine($"Crestron Home REST:    https://127.0.0.1:{o["homePort"]} (config editor, CWS /cws/api token {o["cwsToken"]})");
             Console.WriteLine("Running; stop with Ctrl+C.");
             // Ctrl+C or SIGTERM stops the hosts; then the program ends.

@@ -70,7 +70,7 @@ namespace SOLNOTEC.SDK.Device
                 // Text List
                 textList = new CPLLCSDKExtensionUITextList(this.owner, "TextListMediaPlayer", 100, 12, false, false);
             }
-            catch (Exception _) { onException?.Invoke("Constructing " + this.device?.Name + "...", _); }
+            catch (Exception _) { owner?.Base?.onException("Constructing " + this.device?.Name + "...", _); }
         }
 
         CPLLCSDKExtensionUIButton GetButton(int i, string t, string g) => new CPLLCSDKExtensionUIButton(owner, null, i, new CPLLCSDKUIXButton() { text = t, uiText = t, icon = g, active = true, hasAction = true, noAttributes = true, });
