@@ -2,7 +2,6 @@ using static SOLNOTEC.SDK.Device.StringTable;
 
 using SOLNOTEC.SDK.Extension;
 using SOLNOTEC.BaseClass;
-using SOLNOTEC.Utilities;
 
 namespace SOLNOTEC.SDK.Device
 {
