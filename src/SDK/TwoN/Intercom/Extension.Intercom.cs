@@ -25,8 +25,8 @@ namespace SOLNOTEC.SDK.TwoN.Intercom
                 {
                     var linked = device.Link(host, port, user, pass);
 
-                    lock (vicLock)
-                        if (connection != lastClientID || shuttingDown)
+                    lock (connectionLock)
+                        if (connection != lastConnection || shuttingDown)
                         {
                             onConsole?.Invoke("DCoM.linkDevice result dropped");
                             return;

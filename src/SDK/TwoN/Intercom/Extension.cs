@@ -18,9 +18,9 @@ namespace SOLNOTEC.SDK.TwoN.Intercom
 {
     public partial class Extension : CPLLCSDKExtension
     {
-        private readonly SOLNOTECCrestronHomeSetup  cplcs         = new SOLNOTECCrestronHomeSetup();
+        private readonly SOLNOTECCrestronHomeSetup  homeSetup     = new SOLNOTECCrestronHomeSetup();
 
-        private          CPLLCSDKDeviceButtonList cpsdl;
+        private          CPLLCSDKDeviceButtonList buttons;
 
         private          SOLNOTECTwoN               device;
 
@@ -34,7 +34,7 @@ namespace SOLNOTEC.SDK.TwoN.Intercom
         /// Holds the host|port|user|pass of the last link that was started, so an unchanged tuple
         /// is not linked again.
         /// </summary>
-        private          string                  lastClientID;
+        private          string                  lastConnection;
         /// <summary>
         /// Holds the last credentials the camera accepted. It is null after the camera is removed,
         /// which forces a resend.
@@ -45,8 +45,8 @@ namespace SOLNOTEC.SDK.TwoN.Intercom
         /// Counts enabled camera updates that are queued or running. While it is nonzero,
         /// updateCamera does not skip even when nothing is saved yet.
         /// </summary>
-        private          int                     vcIsConfiguring;
-        private readonly object                  vicLock       = new object();
+        private          int                     pendingCameraUpdates;
+        private readonly object                  connectionLock = new object();
         /// <summary>
         /// A separate field from the base class flag. Only this class's Dispose sets it.
         /// </summary>
@@ -66,23 +66,23 @@ namespace SOLNOTEC.SDK.TwoN.Intercom
                 device.onException             = onException;
                 device.onInvalidIP             = invalidIPAddress;
                 device.onInvalidLogin          = deviceInvalidLogin;
-                device.onNoPermission          = errorLogFromDevice;
+                device.onNoPermission          = noPermission;
                 device.onError                 = errorLog;
                 device.onEvent                 = deviceEvent;
 
-                cplcs.onException              = onException;
-                cplcs.onError                  = invalidToken;
+                homeSetup.onException          = onException;
+                homeSetup.onError              = invalidToken;
 
                 queue.onException              = onException;
                 queue.onDequeued               = target => target();
 
                 // Pushes the debug state that the base constructor already settled to device,
-                // cplcs and queue.
+                // homeSetup and queue.
                 debuggingChanged(isTesting);
 
                 // Each button carries Device, Screens and Camera values. move reads Camera at
                 // index 2.
-                cpsdl = new CPLLCSDKDeviceButtonList(this, Device as SOLNOTECListButtonsDevice, "SwitchScreens", 10) {
+                buttons = new CPLLCSDKDeviceButtonList(this, Device as SOLNOTECListButtonsDevice, "SwitchScreens", 10) {
                                   onConsole                = toConsole,
                                   onException              = onException,
 
@@ -92,24 +92,25 @@ namespace SOLNOTEC.SDK.TwoN.Intercom
                                   onButtonPressed          = move,
                                   addAttributes            = create,
                 };
-                cpsdl.establishAttributes(ApplyConfigurationItems);
-                cpsdl.establishProperties();
-                cpsdl.Link();
+                buttons.establishAttributes(ApplyConfigurationItems);
+                buttons.establishProperties();
+                buttons.Link();
             }
             catch(Exception ex) {  onException("Extension-construct", ex); }
         }
         public override void Dispose()
         {
             onConsole?.Invoke("TwoNIntercom.Dispose");
-            // Set first so that pending checkConnection, tokenUpdate and namedXXX calls bail out.
+            // Set first so that pending checkConnection, tokenUpdate and intercomManagedId calls bail
+            // out.
             shuttingDown = true;
-            // The queue is stopped and disposed before cplcs and device, which the queued work
+            // The queue is stopped and disposed before homeSetup and device, which the queued work
             // uses.
             queue.Stop(false);
             queue.Dispose();
-            cplcs.Dispose();
+            homeSetup.Dispose();
             device?.Dispose();
-            cpsdl ?.Dispose();
+            buttons?.Dispose();
 
             base.Dispose();
         }
@@ -119,7 +120,7 @@ namespace SOLNOTEC.SDK.TwoN.Intercom
             onConsole?.Invoke(string.Format("{0}.debuggingChanged {1}", "TwoNIntercom", on));
 
             device?.setConsole(on ? toConsole : null);
-            cplcs.onConsole      = on? toConsole : null;
+            homeSetup.onConsole  = on? toConsole : null;
             queue.onConsole      = on? toConsole : null;
         }
 
@@ -203,12 +204,12 @@ namespace SOLNOTEC.SDK.TwoN.Intercom
                 // links.
                 if (host == string.Empty || shuttingDown) return;
 
-                lock (vicLock)
+                lock (connectionLock)
                 {
                     // The tuple is recorded before the link runs. Re-applying the same values
                     // therefore does not retry a link that failed.
-                    if (connection == lastClientID) return;
-                    lastClientID = connection;
+                    if (connection == lastConnection) return;
+                    lastConnection = connection;
                 }
 
                 ThreadPool.QueueUserWorkItem(_ => linkDevice(host, port, user, pass, connection));
@@ -222,7 +223,7 @@ namespace SOLNOTEC.SDK.TwoN.Intercom
         {
             onConsole?.Invoke(string.Format("{0}.move {1}", "TwoNIntercom", button));
 
-            var values = cpsdl.getValues(button);
+            var values = buttons.getValues(button);
             var camera = values.Length < 3 ? string.Empty : (values[2] ?? string.Empty).Trim();
 
             int target;
@@ -236,7 +237,7 @@ namespace SOLNOTEC.SDK.TwoN.Intercom
 
             ThreadPool.QueueUserWorkItem(_ => showCamera(button, target));
         }
-        private void errorLogFromDevice(string str)
+        private void noPermission(string str)
         {
             onConsole?.Invoke("DCoM.noPermission " + str);
             onErrorLog("No permission: " + str);
@@ -244,7 +245,7 @@ namespace SOLNOTEC.SDK.TwoN.Intercom
         private void deviceEvent(string str)
         {
             onConsole?.Invoke("DCoM.deviceEvent " + str);
-            cpsdl?.deviceEvent(str);
+            buttons?.deviceEvent(str);
         }
         protected override ConfigurationItemErrors ApplyConfigurationItems(
               DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
@@ -261,10 +262,10 @@ namespace SOLNOTEC.SDK.TwoN.Intercom
                 // errors.
                 if (eDict.Count == 0)
                 {
-                    cpsdl.RetrieveAttributes();
-                    cpsdl.establishActions();
-                    cpsdl.establishEvents();
-                    cpsdl.handleInitialization();
+                    buttons.RetrieveAttributes();
+                    buttons.establishActions();
+                    buttons.establishEvents();
+                    buttons.handleInitialization();
                     RaiseDefinitionChangedEvent();
 
                     // && binds tighter than ||, so Next counts only on the connection step, while
@@ -306,12 +307,12 @@ namespace SOLNOTEC.SDK.TwoN.Intercom
         {
             onConsole?.Invoke("DCoM.homeLogin");
 
-            cplcs.Link(string.Empty, nd.getString(homeUsername), nd.getString(homePassword));
+            homeSetup.Link(string.Empty, nd.getString(homeUsername), nd.getString(homePassword));
             // The check runs only when a home login exists and a home credential attribute changed
             // in this round.
-            if (!cplcs.hasLogin || !new string[] { homeUsername, homePassword }.Any(used)) return 0;
+            if (!homeSetup.hasLogin || !new string[] { homeUsername, homePassword }.Any(used)) return 0;
 
-            var accepted = cplcs.checkLogin(10);
+            var accepted = homeSetup.checkLogin(10);
             if (accepted == false)
             {
                 string existing;
@@ -334,21 +335,21 @@ namespace SOLNOTEC.SDK.TwoN.Intercom
 
             // Nothing to do when the camera is disabled, none is saved, and no enable update is
             // pending.
-            if (!enable && cameraID == string.Empty && vcIsConfiguring == 0) return;
+            if (!enable && cameraID == string.Empty && pendingCameraUpdates == 0) return;
 
-            if (!cplcs.hasLogin)
+            if (!homeSetup.hasLogin)
             {
                 onErrorLog("Crestron Home login is required for the camera");
                 return;
             }
 
             // Raised before enqueueing and lowered in tokenUpdate's finally, or right away if
-            // enqueueing fails. gotLock tells tokenUpdate that it owes the decrement.
-            if (enable) Interlocked.Increment(ref vcIsConfiguring);
+            // enqueueing fails. counted tells tokenUpdate that it owes the decrement.
+            if (enable) Interlocked.Increment(ref pendingCameraUpdates);
 
             if (!queue.TryEnqueue(() => tokenUpdate(enable)))
             {
-                if (enable) Interlocked.Decrement(ref vcIsConfiguring);
+                if (enable) Interlocked.Decrement(ref pendingCameraUpdates);
                 onErrorLog("Camera update could not be queued");
             }
         }
@@ -356,46 +357,46 @@ namespace SOLNOTEC.SDK.TwoN.Intercom
         /// Reconciles the registered camera with the settings as read when this runs, not when it
         /// was queued. The cases are: register new, remove, or push changed credentials.
         /// </summary>
-        private void tokenUpdate(bool gotLock)
+        private void tokenUpdate(bool counted)
         {
-            onConsole?.Invoke(string.Format("{0}.TokenUpdate {1}", "TwoNIntercom", gotLock));
+            onConsole?.Invoke(string.Format("{0}.TokenUpdate {1}", "TwoNIntercom", counted));
 
             try
             {
                 if (shuttingDown) return;
 
-                var cefMCPEnabled =                       nd.getBool  (camEnable);
-                var cePublicName  =                       nd.getString(address)?.Trim() ?? string.Empty;
-                var clDevicePort  = (int)                 nd.getLong  (httpPort);
-                var csLoginName   =                       nd.getString(username)?.Trim() ?? string.Empty;
-                var csLoginPass   =                       nd.getString(password) ?? string.Empty;
+                var enable        =                       nd.getBool  (camEnable);
+                var host          =                       nd.getString(address)?.Trim() ?? string.Empty;
+                var port          = (int)                 nd.getLong  (httpPort);
+                var user          =                       nd.getString(username)?.Trim() ?? string.Empty;
+                var pass          =                       nd.getString(password) ?? string.Empty;
                 
-                var streamUri     = SOLNOTECTwoN.streamUri(cePublicName);
-                var snapshotUri   = SOLNOTECTwoN.snapshotUri(cePublicName, clDevicePort);
+                var streamUri     = SOLNOTECTwoN.streamUri(host);
+                var snapshotUri   = SOLNOTECTwoN.snapshotUri(host, port);
 
                 var credentials   = streamUri+"|"+
                                     snapshotUri+"|"+
-                                    csLoginName+"|"+
-                                    csLoginPass;
+                                    user+"|"+
+                                    pass;
 
                 var cameraID      = nd.getSaved<String>(token, string.Empty) ?? string.Empty;
 
-                if (cefMCPEnabled && cameraID == string.Empty) {                                      // new manual camera
-                    if (cePublicName==string.Empty) return;
+                if (enable && cameraID == string.Empty) {                                      // new manual camera
+                    if (host==string.Empty) return;
                                     
-                    var cameraIDOrig      = namedXXX(cePublicName, clDevicePort);
-                    if (cameraIDOrig == null){
+                    var intercomId        = intercomManagedId(host, port);
+                    if (intercomId == null){
                         onErrorLog("Device 'Named XXX' not found");
                         return;
                     }
 
-                    var newCameraID       = cplcs.addManualCamera(
-                                                 cameraIDOrig,
-                                                 keyFor(cePublicName),
+                    var newCameraID       = homeSetup.addManualCamera(
+                                                 intercomId,
+                                                 keyFor(host),
                                                  streamUri,
                                                  snapshotUri,
-                                                 csLoginName,
-                                                 csLoginPass);
+                                                 user,
+                                                 pass);
                     // A null ID means registration failed. Nothing is saved, so the next update
                     // tries again.
                     if (newCameraID == null)   return;
@@ -404,43 +405,43 @@ namespace SOLNOTEC.SDK.TwoN.Intercom
 
                     lastCredentials = credentials;
                     onConsole?.Invoke("DriverSaveState cameraID " + newCameraID);
-                } else if (!cefMCPEnabled && cameraID != string.Empty)                                 // user undid setup
+                } else if (!enable && cameraID != string.Empty)                                 // user undid setup
                     {
                     // The saved ID is kept when removal fails, so a later update retries it.
-                    if (!cplcs.removeDevice(cameraID))
+                    if (!homeSetup.removeDevice(cameraID))
                         return;
 
                     nd.storeSaved<String>(token, string.Empty);
                     lastCredentials              = null;
                     onConsole?.Invoke("DriverRemoveState cameraID " + cameraID);
-                } else if (cefMCPEnabled && cameraID != string.Empty && credentials != lastCredentials &&
-                        cePublicName != string.Empty)
+                } else if (enable && cameraID != string.Empty && credentials != lastCredentials &&
+                        host != string.Empty)
                     {
                     // lastCredentials moves only on success, so a failed update is retried on the
                     // next pass.
-                    if (cplcs.setManualCamera(cameraID, streamUri, snapshotUri, csLoginName, csLoginPass)) 
+                    if (homeSetup.setManualCamera(cameraID, streamUri, snapshotUri, user, pass)) 
                             lastCredentials   = credentials;
 
                     onConsole?.Invoke("Credentials changed for " + cameraID);
                 }
             } catch(Exception ex) { onException("DCoM.TokenUpdate", ex); } 
-              finally { if (gotLock) Interlocked.Decrement(ref vcIsConfiguring); }
+              finally { if (counted) Interlocked.Decrement(ref pendingCameraUpdates); }
         }
 
         /// <summary>
         /// Tries up to 3 times with a 10000 ms sleep between attempts, blocking the calling worker
-        /// for up to about 20 s. Stops early on shutdown. The second parameter carries the port.
+        /// for up to about 20 s. Stops early on shutdown.
         /// </summary>
-        private string namedXXX(string dev, int plugins)
+        private string intercomManagedId(string host, int port)
         {
-            onConsole?.Invoke(string.Format("{0}.namedXXX {1} {2}", "TwoNIntercom", dev, plugins));
+            onConsole?.Invoke(string.Format("{0}.intercomManagedId {1} {2}", "TwoNIntercom", host, port));
 
-            var configPlaceholders = new Dictionary<string, string> {{ address, dev }, { httpPort, string.Format("{0}", plugins) }};
+            var constraints = new Dictionary<string, string> {{ address, host }, { httpPort, string.Format("{0}", port) }};
             
             for (var attempt = 0; attempt < 3 && !shuttingDown; attempt++)
             {
                 if (attempt > 0) Thread.Sleep(10000);
-                var managedid = cplcs.managedIdOf("2n-intercom", "2n_intercom", configPlaceholders);
+                var managedid = homeSetup.managedIdOf("2n-intercom", "2n_intercom", constraints);
                 if (managedid != null) return managedid;
             }
             return null;
@@ -453,13 +454,13 @@ namespace SOLNOTEC.SDK.TwoN.Intercom
         {
             onConsole?.Invoke("DCoM.initialize");
             
-            cpsdl.updateUIInitialize();
+            buttons.updateUIInitialize();
         }
         public override void onUpdate()
         {
             onConsole?.Invoke("DCoM.update");
             
-            cpsdl.updateUI();
+            buttons.updateUI();
         }
 
         /// <summary>
