@@ -171,7 +171,7 @@ namespace SOLNOTEC.Devices {
 
                         // A timeout of 0 keeps the client's default timeout.
                         mLink = CreateClient(0, mUsername, mPassword);
-                        if (!mLink.Link(mURL, 0, $"")) {
+                        if (!mLink.Link(mURL, 0, "")) {
                             mLink.Dispose();
                             mLink = null;
                         }
@@ -229,20 +229,20 @@ namespace SOLNOTEC.Devices {
                     if (!client.Link(SOLNOTECTwoN.url(host, port), 5, ""))
                         return null;
 
-                    TwoNReply<TwoNSwitches>? reply0 = client.getJSON<TwoNReply<TwoNSwitches>>(@"/api/switch/caps", 1);
+                    TwoNReply<TwoNSwitches>? response = client.getJSON<TwoNReply<TwoNSwitches>>(@"/api/switch/caps", 1);
                     if (!client.Answered)
                         return null;
                 
                     if (client.Status == 401)
                         return false;
                 
-                    if (reply0 == null)
+                    if (response == null)
                         return null;
 
-                    if (reply0.success)
+                    if (response.success)
                         return true;
 
-                    return reply0.error?.code switch {
+                    return response.error?.code switch {
                         8 or 9 => false,
                         _ => null,
                     };
@@ -329,16 +329,16 @@ namespace SOLNOTEC.Devices {
             onConsole?.Invoke($"{nameof(SOLNOTECTwoN)}.{nameof(FetchInfo)}()");
 
             try {
-                TwoNReply<TwoNInfo>? reply0;
+                TwoNReply<TwoNInfo>? response;
                 Reply reply;
                 lock (mLinkLock) {
-                    reply0 = mLink.getJSON<TwoNReply<TwoNInfo>>(@"/api/system/info", 1);
+                    response = mLink.getJSON<TwoNReply<TwoNInfo>>(@"/api/system/info", 1);
                     reply = CreateReply(mLink);
                 }
 
-                if (!CheckFetchError<TwoNInfo>(@"/api/system/info", reply, reply0))
+                if (!CheckFetchError<TwoNInfo>(@"/api/system/info", reply, response))
                     return false;
-                TwoNInfo? result = reply0.result;
+                TwoNInfo? result = response.result;
 
                 Model = result?.variant ?? string.Empty;
                 SerialNumber = result?.serialNumber ?? string.Empty;
@@ -363,17 +363,17 @@ namespace SOLNOTEC.Devices {
             onConsole?.Invoke($"{nameof(SOLNOTECTwoN)}.{nameof(FetchState)}()");
 
             try {
-                TwoNReply<TwoNSwitches>? reply;
-                Reply reply1;
+                TwoNReply<TwoNSwitches>? response;
+                Reply reply;
                 lock (mLinkLock) {
-                    reply = mLink.getJSON<TwoNReply<TwoNSwitches>>(@"/api/switch/caps", 1);
-                    reply1 = CreateReply(mLink);
+                    response = mLink.getJSON<TwoNReply<TwoNSwitches>>(@"/api/switch/caps", 1);
+                    reply = CreateReply(mLink);
                 }
 
-                if (!CheckFetchError<TwoNSwitches>(@"/api/switch/caps", reply1, reply))
+                if (!CheckFetchError<TwoNSwitches>(@"/api/switch/caps", reply, response))
                     return;
 
-                Switches = reply.result?.switches ?? new List<TwoNSwitchCaps>();
+                Switches = response.result?.switches ?? new List<TwoNSwitchCaps>();
                 foreach (TwoNSwitchCaps theSwitch in Switches)
                     onConsole?.Invoke($"Switch={theSwitch.@switch},Enabled={theSwitch.enabled},Mode={theSwitch.mode},Duration={theSwitch.switchOnDuration},Type={theSwitch.type}");
             } catch (Exception ex) {
@@ -398,18 +398,18 @@ namespace SOLNOTEC.Devices {
                 return false;
             
             try {
-                TwoNReply<object>? reply0;
+                TwoNReply<object>? response;
                 Reply reply;
                 lock (mLinkLock) {
                     if (mLink == null)
                         return false;
 
-                    reply0 = mLink.getJSON<TwoNReply<object>>(string.Format(@"{0}?switch={1}&action={2}", @"/api/switch/ctrl", number, Uri.EscapeDataString(action)), 1);
+                    response = mLink.getJSON<TwoNReply<object>>(string.Format(@"{0}?switch={1}&action={2}", @"/api/switch/ctrl", number, Uri.EscapeDataString(action)), 1);
                     reply = CreateReply(mLink);
                 }
 
                 // This path string is only a label for the error messages.
-                return CheckFetchError<object>(string.Format(@"/api/switch/ctrl/sw{0}-{1}", number, action), reply, reply0);
+                return CheckFetchError<object>(string.Format(@"/api/switch/ctrl/sw{0}-{1}", number, action), reply, response);
             } catch (Exception ex) {
                 onException?.Invoke("control", ex);
             }
@@ -430,7 +430,7 @@ namespace SOLNOTEC.Devices {
             /// <summary>
             /// The stop signal for the event thread; it is set only, never reset.
             /// </summary>
-            public ManualResetEvent mMRESubscriptionID = new ManualResetEvent(false);
+            public ManualResetEvent mStop = new ManualResetEvent(false);
             public SOLNOTECHttp? mLink;
             /// <summary>
             /// Starts at -1, so the first EnableChange is checked against a value that no earlier
@@ -440,7 +440,7 @@ namespace SOLNOTEC.Devices {
             /// <summary>
             /// Holds the time each debounced event last fired.
             /// </summary>
-            public readonly Dictionary<string, DateTime> mDebounceUntil = new Dictionary<string, DateTime>();
+            public readonly Dictionary<string, DateTime> mLastFired = new Dictionary<string, DateTime>();
         }
         
         private EventsData? mEventsData;
@@ -485,7 +485,7 @@ namespace SOLNOTEC.Devices {
                 if (mEventsData == null)
                     return;
 
-                mEventsData.mMRESubscriptionID.Set();
+                mEventsData.mStop.Set();
                 mEventsData.mLink?.Dispose();
                 mEventsData.mLink = null;
                 
@@ -505,18 +505,18 @@ namespace SOLNOTEC.Devices {
             bool failed = false;
             int retries = 0;
 
-            while (!ed.mMRESubscriptionID.WaitOne(0)) {
+            while (!ed.mStop.WaitOne(0)) {
                 try {
                     SOLNOTECHttp http;
                     lock (mEventsLock) {
-                        if (ed.mMRESubscriptionID.WaitOne(0))
+                        if (ed.mStop.WaitOne(0))
                             break;
                         
                         if (ed.mLink == null) {
                             // 20 + 5 + 10 = 35 s, longer than the 20 s pull, so a pull that the
                             // device holds open does not time out on this side.
                             ed.mLink = CreateClient(cPullSeconds + cCheckSeconds + 10, ed.username, ed.password);
-                            if (!ed.mLink.Link(ed.url, 0, $""))
+                            if (!ed.mLink.Link(ed.url, 0, ""))
                                 break;
                         }
                         http = ed.mLink;
@@ -527,15 +527,15 @@ namespace SOLNOTEC.Devices {
                     if (subscriptionID == 0)
                         subscriptionID = FetchSubscriptionID(ed, http);
 
-                    if (ed.mMRESubscriptionID.WaitOne(0))
+                    if (ed.mStop.WaitOne(0))
                         break;
 
                     bool ok = false;
                     if (subscriptionID != 0) {
-                        TwoNReply<TwoNEvents>? events = http.getJSON<TwoNReply<TwoNEvents>>($"{@"/api/switch/event"}?timeout={cPullSeconds}&list-events=true&subscriptionID={subscriptionID}", 1);
+                        TwoNReply<TwoNEvents>? events = http.getJSON<TwoNReply<TwoNEvents>>($"/api/switch/event?timeout={cPullSeconds}&list-events=true&subscriptionID={subscriptionID}", 1);
                         Reply reply = CreateReply(http);
 
-                        if (ed.mMRESubscriptionID.WaitOne(0))
+                        if (ed.mStop.WaitOne(0))
                             break;
                         
                         if (reply.answered)
@@ -546,7 +546,7 @@ namespace SOLNOTEC.Devices {
                             ok = true;
                             failed = false;
                             foreach (TwoNEvent theEvent in events.result?.events ?? new List<TwoNEvent>()) {
-                                if (ed.mMRESubscriptionID.WaitOne(0))
+                                if (ed.mStop.WaitOne(0))
                                     break;
 
                                 ProcessEvent(ed, theEvent);
@@ -582,14 +582,14 @@ namespace SOLNOTEC.Devices {
                     subscriptionID = 0;
                     // Waits 5, 10, 15 … s, up to 60 s from the 12th retry on. Waiting on the stop
                     // signal ends the wait at once when the thread is stopped.
-                    if (ed.mMRESubscriptionID.WaitOne(Math.Min(60, cRepeatSeconds * retries) * 1000))
+                    if (ed.mStop.WaitOne(Math.Min(60, cRepeatSeconds * retries) * 1000))
                         break;
                 } catch (Exception ex) {
-                    if (ed.mMRESubscriptionID.WaitOne(0))
+                    if (ed.mStop.WaitOne(0))
                         break;
 
                     onException?.Invoke($"{nameof(SOLNOTECTwoN)}.{nameof(RunEvents)}()", ex);
-                    if (ed.mMRESubscriptionID.WaitOne(10 * 1000))
+                    if (ed.mStop.WaitOne(10 * 1000))
                         break;
                 }
             }
@@ -608,21 +608,21 @@ namespace SOLNOTEC.Devices {
         private long FetchSubscriptionID (EventsData ed, SOLNOTECHttp http) {
             onConsole?.Invoke($"{nameof(SOLNOTECTwoN)}.{nameof(FetchSubscriptionID)}()");
             
-            TwoNReply<TwoNSubscription>? reply = http.getJSON<TwoNReply<TwoNSubscription>>($"{@"/api/switch/event"}/subscribe?ignoreState=false", 1);
-            Reply reply0 = CreateReply(http);
+            TwoNReply<TwoNSubscription>? response = http.getJSON<TwoNReply<TwoNSubscription>>("/api/switch/event/subscribe?ignoreState=false", 1);
+            Reply reply = CreateReply(http);
 
-            if (ed.mMRESubscriptionID.WaitOne(0))
+            if (ed.mStop.WaitOne(0))
                 return 0;
 
-            if (!reply0.answered)
+            if (!reply.answered)
                 return 0;
             
             SetOnline(true);
 
-            if (!CheckFetchError<TwoNSubscription>(@"/api/switch/event/subscribe", reply0, reply))
+            if (!CheckFetchError<TwoNSubscription>(@"/api/switch/event/subscribe", reply, response))
                 return 0;
 
-            return reply.result?.id ?? 0;
+            return response.result?.id ?? 0;
         }
 
         /// <summary>
@@ -634,7 +634,7 @@ namespace SOLNOTEC.Devices {
             try {
                 using (SOLNOTECHttp client = CreateClient(cCheckSeconds, ed.username, ed.password)) {
                     if (client.Link(ed.url, 0, "")) {
-                        client.getNoResponse($"{@"/api/switch/event"}/unsubscribe?id={id}", 1);
+                        client.getNoResponse($"/api/switch/event/unsubscribe?id={id}", 1);
                     }
                 }
             } catch (Exception ex) {
@@ -755,22 +755,22 @@ namespace SOLNOTEC.Devices {
         /// rings at 0 s, 3 s and 6 s fire at 0 s and 6 s. The timestamps live in ed, so a new Link
         /// starts with none. This is called only from the event thread.
         /// </summary>
-        private void DebouncedEvent(EventsData ed, string method) {
-            onConsole?.Invoke(@"    DebouncedEvent: " + method);
+        private void DebouncedEvent(EventsData ed, string name) {
+            onConsole?.Invoke(@"    DebouncedEvent: " + name);
             if (mDisposed)
                 return;
 
-            if (method == evDoorbell || method == evDenied) {
+            if (name == evDoorbell || name == evDenied) {
                 DateTime now = DateTime.UtcNow;
-                if (ed.mDebounceUntil.TryGetValue(method, out DateTime end)) {
-                    if ((now - end).TotalSeconds < cCheckSeconds)
+                if (ed.mLastFired.TryGetValue(name, out DateTime last)) {
+                    if ((now - last).TotalSeconds < cCheckSeconds)
                         return;
                 }
 
-                ed.mDebounceUntil[method] = now;
+                ed.mLastFired[name] = now;
             }
             
-            onEvent?.Invoke(method);
+            onEvent?.Invoke(name);
         }
 
         #endregion
@@ -781,7 +781,7 @@ namespace SOLNOTEC.Devices {
         /// 404 → onInvalidIP; 401 or code 8/9 → onInvalidLogin; code 4/10 → onNoPermission;
         /// anything else → onError. A reply with no error object counts as code 0.
         /// </summary>
-        private bool CheckFetchError<T>(string where, Reply reply, TwoNReply<T>? reply0) {
+        private bool CheckFetchError<T>(string where, Reply reply, TwoNReply<T>? response) {
             onConsole?.Invoke($"{nameof(SOLNOTECTwoN)}.{nameof(CheckFetchError)}({where})");
 
             if (!reply.answered) {
@@ -795,7 +795,7 @@ namespace SOLNOTEC.Devices {
                 return false;
             }
 
-            if (reply0 == null) {
+            if (response == null) {
                 HttpStatusCode status = (HttpStatusCode)reply.status;
                 if (status == HttpStatusCode.NotFound)
                     onInvalidIP?.Invoke();
@@ -804,11 +804,11 @@ namespace SOLNOTEC.Devices {
                 return false;
             }
 
-            if (reply0.success)
+            if (response.success)
                 return true;
             
-            int code = reply0.error?.code ?? 0;
-            string description = $"{nameof(SOLNOTECTwoN)}.{nameof(CheckFetchError)}({where}): code={code}, description={reply0.error?.description}, param={reply0.error?.param}";
+            int code = response.error?.code ?? 0;
+            string description = $"{nameof(SOLNOTECTwoN)}.{nameof(CheckFetchError)}({where}): code={code}, description={response.error?.description}, param={response.error?.param}";
             if (code == 8 || code == 9)
                 onInvalidLogin?.Invoke();
             else if (code == 4 || code == 10)
