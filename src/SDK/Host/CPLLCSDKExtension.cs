@@ -28,9 +28,9 @@ namespace SOLNOTEC.SDK.Host
         private SOLNOTECDebugSwitch debuggingSwitch;
         private bool isManager;
         private bool nativePoolsChecked;
-        private SOLNOTECPolling pc;
+        private SOLNOTECPolling poller;
         /// <summary>
-        /// Guards pc, rebindSequenceNumber, reboundThread, reboundThreadSequenceNumber and writes
+        /// Guards poller, rebindSequenceNumber, reboundThread, reboundThreadSequenceNumber and writes
         /// to shuttingDown.
         /// </summary>
         private readonly object reboundLock = new object();
@@ -42,7 +42,7 @@ namespace SOLNOTEC.SDK.Host
         private Thread reboundThread;
         private int reboundThreadSequenceNumber;
         private volatile bool shuttingDown;
-        private bool applyVisisted = false;
+        private bool applyVisited = false;
         private bool configureVisited = true;
 
         protected CPLLCSDKExtension(DriverControllerCreationArgs args,
@@ -63,7 +63,7 @@ namespace SOLNOTEC.SDK.Host
 
                 nativePoolsChecked = nativePools(args);
 
-                set_debuggingSwitch(new SOLNOTECDebugSwitch(System.Reflection.Assembly.GetExecutingAssembly(),module, CPLLCIO.isTesting()));
+                debuggingSwitch = new SOLNOTECDebugSwitch(System.Reflection.Assembly.GetExecutingAssembly(),module, CPLLCIO.isTesting());
                 onConsole = writeLog;
 
                 isTesting = debuggingSwitch.isOn;
@@ -85,33 +85,17 @@ namespace SOLNOTEC.SDK.Host
         {
             license = value;
         }
-        internal SOLNOTECDebugSwitch get_debuggingSwitch()
-        {
-            return debuggingSwitch;
-        }
-        internal void set_debuggingSwitch(SOLNOTECDebugSwitch value)
-        {
-            debuggingSwitch = value;
-        }
-        internal SOLNOTECLogger inherited_logger()
-        {
-            return get_debuggingSwitch().Logger;
-        }
         public bool isLicenseManager                           { get { return isManager; } }
         private void set_isManager(bool value)
         {
             isManager = value;
         }
         public bool useNativePools                             { get { return nativePoolsChecked; } }
-        private void set_nativePoolsChecked(bool value)
-        {
-            nativePoolsChecked = value;
-        }
 
         public override void Dispose()                           {
             onConsole?.Invoke("CPLLCSDKExtension.Dispose");
             get_license()?.Dispose();
-            get_debuggingSwitch()?.Dispose();
+            debuggingSwitch?.Dispose();
             // Marks shutdown permanently, invalidates queued rebinds by bumping the sequence, and
             // disposes the poller before base.Dispose runs.
             setShutdownOn(true);
@@ -142,19 +126,19 @@ namespace SOLNOTEC.SDK.Host
 
                 int mySequenceNumber = rebindSequenceNumber;
 
-                bool first = pc == null;
+                bool first = poller == null;
 
                 if (first)
                 {
-                    pc = new SOLNOTECPolling();
-                    pc.scope = this;
-                    pc.onException = onException;
-                    pc.backoffMaximum = 900;
+                    poller = new SOLNOTECPolling();
+                    poller.scope = this;
+                    poller.onException = onException;
+                    poller.backoffMaximum = 900;
                 }
                 
                 // Replaced on every call, so the handler always holds the newest sequence number
                 // and link action.
-                pc.onTimedout = () =>
+                poller.onTimedout = () =>
                 {
                     ThreadPool.QueueUserWorkItem(_ =>
                     {
@@ -170,9 +154,9 @@ namespace SOLNOTEC.SDK.Host
                 };
 
                 // Only a newly created poller is started. An existing one just gets Failed.
-                if (first) pc.Start(60);
+                if (first) poller.Start(60);
 
-                pc.Failed();
+                poller.Failed();
             }
         }
         /// <summary>
@@ -192,7 +176,7 @@ namespace SOLNOTEC.SDK.Host
 
                 if (shuttingDown || expectedSequenceNumber != rebindSequenceNumber) return;
 
-                reboundThread               = System.Threading.Thread.CurrentThread;
+                reboundThread               = Thread.CurrentThread;
                 reboundThreadSequenceNumber = expectedSequenceNumber;
             } finally
             {
@@ -233,7 +217,7 @@ namespace SOLNOTEC.SDK.Host
         {
             onConsole?.Invoke(string.Format("setShutdownOn {0}", value)); 
 
-            SOLNOTECPolling sc;
+            SOLNOTECPolling detached;
             lock (reboundLock)
             {
                 if (value) shuttingDown = true;
@@ -245,31 +229,31 @@ namespace SOLNOTEC.SDK.Host
                 }
                 
                 // The poller is detached under the lock but disposed after the lock is released.
-                sc = pc;
-                pc = null;
+                detached = poller;
+                poller = null;
             }
 
-            sc?.Dispose();
+            detached?.Dispose();
         }
 
         protected void establishDebugging()
         {
             onConsole?.Invoke("establishDebugging");
 
-            get_debuggingSwitch().onException  = onException;
-            get_debuggingSwitch().onConsole    = isTesting? toConsole : null;
-            get_debuggingSwitch().onChanged    = debuggingStateChanged;
-            get_debuggingSwitch().alsoOn       = alsoOnIf;
+            debuggingSwitch.onException  = onException;
+            debuggingSwitch.onConsole    = isTesting? toConsole : null;
+            debuggingSwitch.onChanged    = debuggingStateChanged;
+            debuggingSwitch.alsoOn       = alsoOnIf;
 
-            get_debuggingSwitch().Start();
+            debuggingSwitch.Start();
         }
         private void debuggingStateChanged(bool value)
         {
             // The argument is ignored in favour of the switch's current state.
-            value             = get_debuggingSwitch().isOn;
+            value             = debuggingSwitch.isOn;
             isTesting         = value;
             Settings.isTesting= value;
-            get_debuggingSwitch().onConsole    = value? toConsole : null;
+            debuggingSwitch.onConsole    = value? toConsole : null;
 
             onConsole?.Invoke(string.Format("debuggingStateChanged {0} (onConsole {1})", value, nd != null));
             if (nd != null) nd.onConsole = value? toConsole : null;
@@ -318,7 +302,7 @@ namespace SOLNOTEC.SDK.Host
             // True only for an Apply that arrives while configureVisited still holds. Any
             // non-Configure action on another step clears configureVisited, and this class never
             // sets it back.
-            applyVisisted  = configureVisited && action == DataDrivenConfigurationController.ApplyConfigurationAction.Apply;
+            applyVisited  = configureVisited && action == DataDrivenConfigurationController.ApplyConfigurationAction.Apply;
             
             if (action != DataDrivenConfigurationController.ApplyConfigurationAction.Configure &&
                     stepId != @namespace) configureVisited = false;
@@ -363,13 +347,13 @@ namespace SOLNOTEC.SDK.Host
         /// </summary>
         public ConfigurationItemErrors handleApplyConfigurationItemsReturn()
         {
-            onConsole?.Invoke(string.Format("handleApplyConfigurationItemsReturn {0}", applyVisisted));
-            if (applyVisisted)
+            onConsole?.Invoke(string.Format("handleApplyConfigurationItemsReturn {0}", applyVisited));
+            if (applyVisited)
             {
                 bool polling;
                 lock (reboundLock)
                 {
-                    polling = pc != null;
+                    polling = poller != null;
                 }
                 if (polling)
                 {
@@ -417,7 +401,7 @@ namespace SOLNOTEC.SDK.Host
 
         private void writeLog(string str)
         {
-            get_debuggingSwitch().Log(str);
+            debuggingSwitch.Log(str);
         }
         private bool alsoOnIf()
         {
