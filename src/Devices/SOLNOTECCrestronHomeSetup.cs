@@ -123,7 +123,7 @@ namespace SOLNOTEC.Devices
 		/// <summary>
 		/// Add a manual camera with the given stream and snapshot URLs
 		/// </summary>
-		public System.String addManualCamera(string managedId, string name, string stream, string snapshot, string username = null, string password = null)
+		public string addManualCamera(string managedId, string name, string stream, string snapshot, string username = null, string password = null)
 		{
 			onConsole?.Invoke("=== SOLNOTECCrestronHomeSetup.addManualCamera(" + managedId + ", " + name + ", " + stream + ", " + snapshot + ", " + username + ", " + (string.IsNullOrEmpty(password) ? password : "***"));
 			name = trim(name);
@@ -164,7 +164,7 @@ namespace SOLNOTEC.Devices
 		/// <param name="room">Room name</param>
 		/// <param name="values">Fields to set. Optional except for: localhost and local device port for virtual devices. Others options depends of the template of the driver.</param>
 		/// <returns>Managed ID of the new device or null</returns>
-		public System.String addDeviceToRoom(string driverId, string name, string room, Dictionary<string, string> values)
+		public string addDeviceToRoom(string driverId, string name, string room, Dictionary<string, string> values)
 		{
 			onConsole?.Invoke("=== SOLNOTECCrestronHomeSetup.addDevice(" + driverId + ", " + name + ", " + room);
 			name = trim(name);
@@ -289,7 +289,7 @@ namespace SOLNOTEC.Devices
 			// Get a token from the WebSocket API. This allows access to the REST API.
 			string answer = null;
 			string error = null;
-			var mre = new System.Threading.ManualResetEventSlim(false);
+			var mre = new ManualResetEventSlim(false);
 			ws = new CPLLCWS();
 			ws.onConsole = onConsole;
 			ws.onException = onException;
@@ -427,7 +427,7 @@ namespace SOLNOTEC.Devices
 			}
 			if (string.IsNullOrWhiteSpace(answer))
 				// No data received, but success
-				return new JValue(default(string)) as JToken;
+				return new JValue(default(string));
 			var parsed = JToken.Parse(answer);
 			var response = parsed as JObject;
 			if (response?["error"] != null && response["error"].Type != JTokenType.Null)
@@ -499,11 +499,11 @@ namespace SOLNOTEC.Devices
 			var devices = res as JArray;
 			if (devices != null)
 				return devices;
-			var dev = res as JObject;
-			if (dev == null)
+			var byId = res as JObject;
+			if (byId == null)
 				return null;
-			var hub = new JArray();
-			foreach (var property in dev.Properties())
+			var list = new JArray();
+			foreach (var property in byId.Properties())
 			{
 				var deviceObj = property.Value as JObject;
 				if (deviceObj != null)
@@ -511,10 +511,10 @@ namespace SOLNOTEC.Devices
 					if (deviceObj["managedId"] == null || deviceObj["managedId"].Type == JTokenType.Null)
 						// Inject key as ID
 						deviceObj["managedId"] = property.Name;
-					hub.Add(deviceObj);
+					list.Add(deviceObj);
 				}
 			}
-			return hub;
+			return list;
 		}
 		/// <summary>
 		/// Get JSON for given managed device
@@ -552,14 +552,14 @@ namespace SOLNOTEC.Devices
 		private string addDevice(string driverId, string deviceName, string room, Dictionary<string, string> values)
 		{
 			onConsole?.Invoke("=== SOLNOTECCrestronHomeSetup.addDevice(" + driverId + ", " + deviceName + ", " + room);
-			var inUse = text(send(string.Format("{0}", -6), "/config/editor/none/exists", new JObject { ["type"] = driverId }));
+			var inUse = text(send("-6", "/config/editor/none/exists", new JObject { ["type"] = driverId }));
 			var isVirtual = inUse == "virtual";
 			if (inUse != "ok" && !isVirtual)
 			{
 				onError?.Invoke("Cannot add " + deviceName + ":" + inUse);
 				return null;
 			}
-			var driverRes = send(string.Format("{0}", -6), "/config/editor/none/addDevice", new JObject
+			var driverRes = send("-6", "/config/editor/none/addDevice", new JObject
 			{
 				["type"] = driverId,
 				["name"] = deviceName,
@@ -591,7 +591,7 @@ namespace SOLNOTEC.Devices
 				if (device == null || string.IsNullOrEmpty(text(device["managedId"])))
 					// OK
 					return i > 0 || device != null;
-				var cameraParameters = new JObject();
+				var parameters = new JObject();
 				foreach (var item in (device["items"] as JArray ?? new JArray()).OfType<JObject>())
 				{
 					var id = text(item["managedId"]);
@@ -607,12 +607,12 @@ namespace SOLNOTEC.Devices
 							value = string.Empty;
 					}
 					if (value != null)
-						cameraParameters[id] = value;
+						parameters[id] = value;
 				}
 				var next = send(managedId, "/config/editor/device", new JObject
 				{
 					["managedId"] = text(device["managedId"]),
-					["parameters"] = cameraParameters,
+					["parameters"] = parameters,
 					["activeOnly"] = false
 				});
 				if (next == null)
