@@ -125,21 +125,20 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// For shades, "open" is simply the shade's isOn state.
         /// </summary>
-        public bool anyOpen => Shades.Any(l => l.isOn);
+        public bool anyOpen => Shades.Any(s => s.isOn);
 
         /// <summary>
         /// Builds a new list on every call, so sorting or editing it leaves Lights untouched.
         /// </summary>
         public List<CrestronHomeLight> SortedLights => Lights.OrderBy(l => l.Name).ToList();
-        public List<CrestronHomeShade> SortedShades => Shades.OrderBy(l => l.Name).ToList();
+        public List<CrestronHomeShade> SortedShades => Shades.OrderBy(s => s.Name).ToList();
 
         public override void setOn()
         {
             onConsole?.Invoke($"Turning on all {Name} (shades: {isShadeRoom})...");
             if (isShadeRoom) { openShades(); return; }
 
-            // 65535 matches CrestronHomeLight.cFull.
-            home.setLights(Lights, 65535, 0);
+            home.setLights(Lights, CrestronHomeLight.cFull, 0);
         }
 
         public override void setOff()
@@ -153,7 +152,7 @@ namespace SOLNOTEC.Devices
         public void openShades()
         {
             onConsole?.Invoke($"Opening all {Name} shades...");
-            home.setShades(Shades, 65535);
+            home.setShades(Shades, CrestronHomeShade.cOpen);
         }
 
         public void closeShades()

@@ -66,7 +66,7 @@ namespace SOLNOTEC.Devices
 
         public void UnLink()
         {
-            onConsole?.Invoke(string.Format($"{nameof(UnLink)}, this.isLinked = {isLinked}"));
+            onConsole?.Invoke($"{nameof(UnLink)}, this.isLinked = {isLinked}");
 
             try
             {
@@ -561,7 +561,7 @@ namespace SOLNOTEC.Devices
             var setModif = new HashSet<CrestronHomeRoom>();                         // List of modified rooms
 
             // Room availability before any update, compared after setAvailable below.
-            var dicIsAvailable = Rooms.ToDictionary(room => room, room => room.isAvailable);
+            var wasAvailable = Rooms.ToDictionary(room => room, room => room.isAvailable);
 
             foreach (var jsonLight in jsonLights.lights)                            // for each jsonLight
             {
@@ -620,7 +620,7 @@ namespace SOLNOTEC.Devices
             {
                 roomNext.setAvailable();
 
-                if (dicIsAvailable[roomNext] != roomNext.isAvailable)
+                if (wasAvailable[roomNext] != roomNext.isAvailable)
                     setModif.Add(roomNext);
             }
 
@@ -663,7 +663,7 @@ namespace SOLNOTEC.Devices
 
             var setModif = new HashSet<CrestronHomeRoom>();                         // List of modified rooms
 
-            var dicIsAvailable = Rooms.ToDictionary(room => room, room => room.isAvailable);
+            var wasAvailable = Rooms.ToDictionary(room => room, room => room.isAvailable);
 
             foreach (var jsonShade in jsonShades.shades)                            // for each jsonShade
             {
@@ -717,7 +717,7 @@ namespace SOLNOTEC.Devices
             {
                 roomNext.setAvailable();
 
-                if (dicIsAvailable[roomNext] != roomNext.isAvailable)
+                if (wasAvailable[roomNext] != roomNext.isAvailable)
                     setModif.Add(roomNext);
             }
 
@@ -832,7 +832,7 @@ namespace SOLNOTEC.Devices
 
                     // Find rooms with lights/shades that have changed to unavailability
 
-                    var isAvailableModif = Rooms.ToDictionary(room => room, room => room.isAvailable);
+                    var wasAvailable = Rooms.ToDictionary(room => room, room => room.isAvailable);
 
                     foreach (var room in Rooms)  // for each room
                     {
@@ -847,7 +847,7 @@ namespace SOLNOTEC.Devices
 
                     // Return changed rooms
 
-                    setModif = Rooms.Where(room => room.Display && isAvailableModif[room] != room.isAvailable).ToList();
+                    setModif = Rooms.Where(room => room.Display && wasAvailable[room] != room.isAvailable).ToList();
                 }
 
                 // Emit our change light as lights go to grey status.
