@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.Extension;
 using static SOLNOTEC.SDK.Extension.CPLLCSDKExtensionBase;
 
@@ -28,7 +29,7 @@ namespace SOLNOTEC.SDK.Device
         public Action<string, Exception> onException;
         public Action addAttributes;
 
-        SOLNOTEC.BaseClass.SOLNOTECMediaPlayerDevice device;
+        SOLNOTECMediaPlayerDevice device;
         ICPLLCOwner owner;
         CPLLCSDKDeviceSettings settings;
         CPLLCSDKExtensionUIScreen ui;
@@ -46,7 +47,7 @@ namespace SOLNOTEC.SDK.Device
         string lastTitle;
         readonly object _lastTitleLock = new object();
 
-        public CPLLCSDKDeviceMediaPlayer(ICPLLCOwner owner, SOLNOTEC.BaseClass.SOLNOTECMediaPlayerDevice device)
+        public CPLLCSDKDeviceMediaPlayer(ICPLLCOwner owner, SOLNOTECMediaPlayerDevice device)
         {
             try
             {
@@ -70,10 +71,10 @@ namespace SOLNOTEC.SDK.Device
                 // Text List
                 textList = new CPLLCSDKExtensionUITextList(this.owner, "TextListMediaPlayer", 100, 12, false, false);
             }
-            catch (Exception _) { owner?.Base?.onException("Constructing " + this.device?.Name + "...", _); }
+            catch (Exception ex) { owner?.Base?.onException("Constructing " + this.device?.Name + "...", ex); }
         }
 
-        CPLLCSDKExtensionUIButton GetButton(int i, string t, string g) => new CPLLCSDKExtensionUIButton(owner, null, i, new CPLLCSDKUIXButton() { text = t, uiText = t, icon = g, active = true, hasAction = true, noAttributes = true, });
+        CPLLCSDKExtensionUIButton GetButton(int index, string text, string icon) => new CPLLCSDKExtensionUIButton(owner, null, index, new CPLLCSDKUIXButton() { text = text, uiText = text, icon = icon, active = true, hasAction = true, noAttributes = true, });
 
         /// <summary>
         /// This order sets the on-screen button layout. It differs from the order used in Dispose
@@ -151,21 +152,21 @@ namespace SOLNOTEC.SDK.Device
                 updateUIInitialize();
                 updateUI();
             }
-            catch (Exception _) { onException?.Invoke("Linking " + device.Name + "...", _); }
+            catch (Exception ex) { onException?.Invoke("Linking " + device.Name + "...", ex); }
         }
 
-        void _link(CPLLCSDKExtensionUIButton b, Action a)
+        void _link(CPLLCSDKExtensionUIButton button, Action action)
         {
-            b.onConsole = _onConsole;
-            b.onException += onException;
-            b.onButtonPressed = () =>
+            button.onConsole = _onConsole;
+            button.onException += onException;
+            button.onButtonPressed = () =>
             {
                 // Presses are dropped while the device is unavailable, only logged. Assigning with
                 // = replaces any earlier press handler.
                 if (device.isAvailable)
-                    a?.Invoke();
+                    action?.Invoke();
                 else
-                    onConsole?.Invoke("" + consoleDriverBegin + b.Name + ": pressed (device is not currently available).");
+                    onConsole?.Invoke(consoleDriverBegin + button.Name + ": pressed (device is not currently available).");
             };
         }
 
@@ -189,12 +190,12 @@ namespace SOLNOTEC.SDK.Device
                 addAttributes?.Invoke();
                 owner.endExtension(func);
             }
-            catch (Exception _) { onException?.Invoke("Establishing " + device.Name + "Attributes", _); }
+            catch (Exception ex) { onException?.Invoke("Establishing " + device.Name + "Attributes", ex); }
         }
 
         public void RetrieveAttributes()
         {
-            onConsole?.Invoke("" + consoleDriverBegin + device.Name + " - Retrieve Attributes.");
+            onConsole?.Invoke(consoleDriverBegin + device.Name + " - Retrieve Attributes.");
             pinCode?.retrieveAttributes();
             // hasPin must be read after the pin extension has retrieved its attributes.
             settings.hasPin = pinCode?.hasPinCode == true;
@@ -203,8 +204,8 @@ namespace SOLNOTEC.SDK.Device
             // A null enableDisable gives State != false as true, so having no enable/disable
             // extension means always enabled.
             enableDisableUI(enableDisable?.State != false);
-            foreach (var b in new[] { playbackEvent, stateEvent, mediaEvent })
-                b?.Reset();
+            foreach (var e in new[] { playbackEvent, stateEvent, mediaEvent })
+                e?.Reset();
             // Clearing lastTitle stops the next update from comparing against a title from before
             // the attributes were reloaded.
             lock (_lastTitleLock)
@@ -216,7 +217,7 @@ namespace SOLNOTEC.SDK.Device
         {
             try
             {
-                onConsole?.Invoke("" + consoleDriverBegin + device.Name + " - Establish Properties.");
+                onConsole?.Invoke(consoleDriverBegin + device.Name + " - Establish Properties.");
                 owner.Base.establishPropertiesUI();
                 owner.Base.establishPropertiesMain();
                 // Available starts as true until the first update or license change sets it.
@@ -227,7 +228,7 @@ namespace SOLNOTEC.SDK.Device
                     b.establishProperties();
                 textList.establishProperties();
             }
-            catch (Exception _) { onException?.Invoke("Establishing " + device.Name + " Properties", _); }
+            catch (Exception ex) { onException?.Invoke("Establishing " + device.Name + " Properties", ex); }
         }
 
         public void establishActions()
@@ -242,7 +243,7 @@ namespace SOLNOTEC.SDK.Device
         {
             try
             {
-                onConsole?.Invoke("" + consoleDriverBegin + device.Name + " - Establish Events.");
+                onConsole?.Invoke(consoleDriverBegin + device.Name + " - Establish Events.");
                 enableDisable?.establishEvents();
                 pinCode?.establishEvents();
                 // All ten names are removed first so that re-running this leaves no stale events.
@@ -257,27 +258,27 @@ namespace SOLNOTEC.SDK.Device
                 foreach (var b in _extensionButtons) b.establishEvents();
                 // Each change event pairs two names: started/stopped, paused/resumed and
                 // offline/online.
-                playbackEvent = _cce(ceStarted, evNamButton, ceStopped, evValButton);
-                stateEvent = _cce(cePaused, evNamNotify, ceResumed, evValNotify);
-                mediaEvent = _cce(ceOffline, evNamTitleChanged, ceOnline, evValTitleChanged);
-                var plockedevents = new[] { new[]{ ceMovie, evNamPlayMovie },
+                playbackEvent = _changeEvent(ceStarted, evNamButton, ceStopped, evValButton);
+                stateEvent = _changeEvent(cePaused, evNamNotify, ceResumed, evValNotify);
+                mediaEvent = _changeEvent(ceOffline, evNamTitleChanged, ceOnline, evValTitleChanged);
+                var playEvents = new[] { new[]{ ceMovie, evNamPlayMovie },
                                             new[]{ ceEpisode, evNamPlayEpisode },
                                             new[]{ ceMusic, evNamPlayMusic },
                                             new[]{ ceVideo, evNamPlayVideo } };
-                foreach (var pe in plockedevents)
+                foreach (var pe in playEvents)
                 {
                     var e = new SOLNOTECEvent(owner, pe[0], pe[1], true) { onConsole = _onConsole, onException = onException };
                     owner.Events[pe[0]] = e;
                 }
             }
-            catch (Exception _) { onException?.Invoke("Establishing " + device.Name + " Events", _); }
+            catch (Exception ex) { onException?.Invoke("Establishing " + device.Name + " Events", ex); }
         }
 
-        SOLNOTECChangeEvent _cce(string i, string n, string c, string v) => new SOLNOTECChangeEvent(owner, i, n, c, v) { onConsole = _onConsole, onException = onException };
+        SOLNOTECChangeEvent _changeEvent(string id, string name, string id2, string name2) => new SOLNOTECChangeEvent(owner, id, name, id2, name2) { onConsole = _onConsole, onException = onException };
 
         public void handleInitialization()
         {
-            onConsole?.Invoke("" + consoleDriverBegin + device.Name + " - Handle Initialization.");
+            onConsole?.Invoke(consoleDriverBegin + device.Name + " - Handle Initialization.");
             update();
         }
 
@@ -300,11 +301,11 @@ namespace SOLNOTEC.SDK.Device
         {
             onConsole?.Invoke(string.Format("{0} - UI Open {1} - Home: {2} - Room: {3} - Tile Only: {4} - Pin: {5}", consoleDriverBegin, device.Name, settings.hasHome, settings.hasRoom, settings.hasTileOnly, settings.hasPin));
             var buttons = string.Empty;
-            var l = this._extensionButtons.ToList();
+            var ordered = _extensionButtons.ToList();
             // Buttons are laid out three per group in _extensionButtons order. With five buttons,
             // i = 0 takes play, pause and stop, and i = 3 takes next and previous.
-            for (int i = 0; i < l.Count; i += 3)
-                buttons += CPLLCSDKUIX.uiButtonGroupBegin(15) + string.Concat(l.Skip(i).Take(3).Select(b => CPLLCSDKUIX.uiButtonLarge(b.Value.text, b.Value.icon, true, false))) + CPLLCSDKUIX.uiButtonGroupEnd(15);
+            for (int i = 0; i < ordered.Count; i += 3)
+                buttons += CPLLCSDKUIX.uiButtonGroupBegin(15) + string.Concat(ordered.Skip(i).Take(3).Select(b => CPLLCSDKUIX.uiButtonLarge(b.Value.text, b.Value.icon, true, false))) + CPLLCSDKUIX.uiButtonGroupEnd(15);
             if (buttons.Length > 0)
                 buttons = CPLLCSDKUIX.uiControlGroupBegin("Controls", 12) + buttons + CPLLCSDKUIX.uiControlGroupEnd(12);
             return CPLLCSDKUIX.uiHeader(settings.hasHome, settings.hasRoom, false, settings.hasTileOnly, settings.hasPin) +
@@ -318,16 +319,16 @@ namespace SOLNOTEC.SDK.Device
 
         string _pageContentsClose()
         {
-            onConsole?.Invoke("" + consoleDriverBegin + device.Name + " - UI Close.");
+            onConsole?.Invoke(consoleDriverBegin + device.Name + " - UI Close.");
             return CPLLCSDKUIX.uiHeader(settings.hasHome, settings.hasRoom) +
                     CPLLCSDKUIX.uiPageBegin("MediaPlayer", true) +
                     CPLLCSDKUIX.uiPageEnd() +
                     CPLLCSDKUIX.uiFooter(string.Empty);
         }
 
-        void _updateVisibility(bool s) // Is class enabled
+        void _updateVisibility(bool enabled) // Is class enabled
         {
-            var status = s ? _statusText() : "Disabled";
+            var status = enabled ? _statusText() : "Disabled";
             // The close icon is shown only while playing and only if one is configured; otherwise
             // the open icon is used.
             var title = device.isPlaying && !string.IsNullOrEmpty(settings.iconClose) ? settings.iconClose : settings.iconOpen;
@@ -343,7 +344,7 @@ namespace SOLNOTEC.SDK.Device
 
         bool _isUnavailable() => !device.isAvailable;
 
-        bool _isStopped() => device.state == SOLNOTEC.BaseClass.SOLNOTECMediaPlayerState.stopped;
+        bool _isStopped() => device.state == SOLNOTECMediaPlayerState.stopped;
 
         string _statusText()
         {
@@ -357,71 +358,70 @@ namespace SOLNOTEC.SDK.Device
 
         string _mediaText()
         {
-            var d = device;
-            switch (d.kind)
+            switch (device.kind)
             {
-            case SOLNOTEC.BaseClass.SOLNOTECMediaKind.episode:
+            case SOLNOTECMediaKind.episode:
                 // Either number above zero shows both, e.g. season 2, episode 0 gives " S2E0".
                 // Trim removes the gap left by a null or empty show.
-                var se = d.season > 0 || d.episode > 0 ? string.Format(" S{0}E{1}", d.season, d.episode) : string.Empty;
-                return (d.show + se + " " + d.title).Trim();
+                var se = device.season > 0 || device.episode > 0 ? string.Format(" S{0}E{1}", device.season, device.episode) : string.Empty;
+                return (device.show + se + " " + device.title).Trim();
 
-            case SOLNOTEC.BaseClass.SOLNOTECMediaKind.music:
+            case SOLNOTECMediaKind.music:
                 // Gives "title - show", e.g. "Song - Artist"; with no show, just the title.
-                if (!string.IsNullOrEmpty(d.show)) return d.title + " - " + d.show;
-                return d.title ?? string.Empty;
+                if (!string.IsNullOrEmpty(device.show)) return device.title + " - " + device.show;
+                return device.title ?? string.Empty;
 
             default:
-                return d.title ?? string.Empty;
+                return device.title ?? string.Empty;
             }
         }
 
         void _updateLineItems()
         {
-            var temp = new List<string>();
+            var lines = new List<string>();
 
             // State
-            temp.Add("State: " + (_isUnavailable() ? "Offline" : stringForState()));
+            lines.Add("State: " + (_isUnavailable() ? "Offline" : stringForState()));
 
             // Media
             if (!_isUnavailable() && !_isStopped())
             {
                 switch (device.kind)
                 {
-                case SOLNOTEC.BaseClass.SOLNOTECMediaKind.episode:
-                    if (!string.IsNullOrEmpty(device.show)) temp.Add("Show: " + device.show);
-                    if (device.season > 0 || device.episode > 0) temp.Add(string.Format("Season: {0}, Episode: {1}", device.season, device.episode));
-                    if (!string.IsNullOrEmpty(device.title)) temp.Add("Title: " + device.title);
+                case SOLNOTECMediaKind.episode:
+                    if (!string.IsNullOrEmpty(device.show)) lines.Add("Show: " + device.show);
+                    if (device.season > 0 || device.episode > 0) lines.Add(string.Format("Season: {0}, Episode: {1}", device.season, device.episode));
+                    if (!string.IsNullOrEmpty(device.title)) lines.Add("Title: " + device.title);
                     break;
 
-                case SOLNOTEC.BaseClass.SOLNOTECMediaKind.music:
-                    if (!string.IsNullOrEmpty(device.title)) temp.Add("Song: " + device.title);
-                    if (!string.IsNullOrEmpty(device.show)) temp.Add("Artist: " + device.show);
-                    if (!string.IsNullOrEmpty(device.album)) temp.Add("Album: " + device.album);
+                case SOLNOTECMediaKind.music:
+                    if (!string.IsNullOrEmpty(device.title)) lines.Add("Song: " + device.title);
+                    if (!string.IsNullOrEmpty(device.show)) lines.Add("Artist: " + device.show);
+                    if (!string.IsNullOrEmpty(device.album)) lines.Add("Album: " + device.album);
                     break;
 
                 default:
-                    if (!string.IsNullOrEmpty(device.title)) temp.Add((device.kind == SOLNOTEC.BaseClass.SOLNOTECMediaKind.movie ? "Movie" : "Title") + ": " + device.title);
+                    if (!string.IsNullOrEmpty(device.title)) lines.Add((device.kind == SOLNOTECMediaKind.movie ? "Movie" : "Title") + ": " + device.title);
                     break;
                 }
-                if (device.year > 0) temp.Add(string.Format("Year: {0}", device.year));
-                if (!string.IsNullOrEmpty(device.user)) temp.Add("User: " + device.user);
-                if (device.duration > 0) temp.Add("Time: " + _durationToString(device.positionNow()) + " / " + _durationToString(device.duration));
+                if (device.year > 0) lines.Add(string.Format("Year: {0}", device.year));
+                if (!string.IsNullOrEmpty(device.user)) lines.Add("User: " + device.user);
+                if (device.duration > 0) lines.Add("Time: " + _durationToString(device.positionNow()) + " / " + _durationToString(device.duration));
             }
 
             // Can Control
             if (!device.canControl)
-                temp.Add("Controls: No");
+                lines.Add("Controls: No");
 
             // Device
-            var d = (device.Manufacturer + " " + device.Model).Trim();
-            if (d.Length > 0) temp.Add(d);
+            var model = (device.Manufacturer + " " + device.Model).Trim();
+            if (model.Length > 0) lines.Add(model);
 
             // Last seen
-            if (device.lastSeen != DateTime.MinValue) temp.Add("Last: " + _dateToString(device.lastSeen));
+            if (device.lastSeen != DateTime.MinValue) lines.Add("Last: " + _dateToString(device.lastSeen));
 
             // Output
-            textList.setLines(temp);
+            textList.setLines(lines);
         }
 
         static string _dateToString(DateTime d)
@@ -436,9 +436,9 @@ namespace SOLNOTEC.SDK.Device
         {
             switch (device.state)
             {
-            case SOLNOTEC.BaseClass.SOLNOTECMediaPlayerState.playing: return "Playing";
-            case SOLNOTEC.BaseClass.SOLNOTECMediaPlayerState.paused: return "Paused";
-            case SOLNOTEC.BaseClass.SOLNOTECMediaPlayerState.buffering: return "Buffering";
+            case SOLNOTECMediaPlayerState.playing: return "Playing";
+            case SOLNOTECMediaPlayerState.paused: return "Paused";
+            case SOLNOTECMediaPlayerState.buffering: return "Buffering";
             // Any other state, including stopped, reads as "Stopped".
             default: return "Stopped";
             }
@@ -478,34 +478,34 @@ namespace SOLNOTEC.SDK.Device
                 // Triggers
                 _updateTriggersDriverValues();
             }
-            catch (Exception _) { onException?.Invoke("Updating " + device.Name + "...", _); }
+            catch (Exception ex) { onException?.Invoke("Updating " + device.Name + "...", ex); }
         }
 
         void _updateExtensionButtons()
         {
             // Buttons stay shown but get a false final argument unless the device is available and
             // controllable.
-            var d = !_isUnavailable() && device.canControl;
+            var enabled = !_isUnavailable() && device.canControl;
             foreach (var b in _extensionButtons)
-                b.updateUI(b.Value.text, b.Value.icon, true, d);
+                b.updateUI(b.Value.text, b.Value.icon, true, enabled);
         }
 
         void _updateTriggersDriverValues()
         {
-            string title, lt;
-            lt = null;
+            string title, previousTitle;
+            previousTitle = null;
             title = null;
 
             // A stopped player counts as having media so that lastTitle becomes empty on stop.
             // While playing, kind other or an empty title leaves both title and lastTitle
             // untouched, so no title event can fire for it.
-            var hasMedia = _isStopped() || (device.kind != SOLNOTEC.BaseClass.SOLNOTECMediaKind.other && !string.IsNullOrEmpty(device.title));
+            var hasMedia = _isStopped() || (device.kind != SOLNOTECMediaKind.other && !string.IsNullOrEmpty(device.title));
             if (!_isUnavailable() && hasMedia)
             {
                 title = _isStopped() ? string.Empty : string.Format("{0} - {1} - {2}", device.kind.ToString(), device.show, device.title);
                 lock (_lastTitleLock)
                 {
-                    lt = lastTitle;
+                    previousTitle = lastTitle;
                     lastTitle = title;
                 }
             }
@@ -525,14 +525,14 @@ namespace SOLNOTEC.SDK.Device
             if (_isStopped())
                 stateEvent?.Reset();
             else
-                stateEvent?.Update(device.state == SOLNOTEC.BaseClass.SOLNOTECMediaPlayerState.paused);
+                stateEvent?.Update(device.state == SOLNOTECMediaPlayerState.paused);
 
             // trigger event based on title/media type
 
-            if (title == null || lt == null || title.Length == 0 || title == lt) return;
+            if (title == null || previousTitle == null || title.Length == 0 || title == previousTitle) return;
             // Any kind other than movie, episode or music maps to ceVideo. Kind other with a title
             // never reaches here, because hasMedia excludes it.
-            var playType = device.kind == SOLNOTEC.BaseClass.SOLNOTECMediaKind.movie ? ceMovie : device.kind == SOLNOTEC.BaseClass.SOLNOTECMediaKind.episode ? ceEpisode : device.kind == SOLNOTEC.BaseClass.SOLNOTECMediaKind.music ? ceMusic : ceVideo;
+            var playType = device.kind == SOLNOTECMediaKind.movie ? ceMovie : device.kind == SOLNOTECMediaKind.episode ? ceEpisode : device.kind == SOLNOTECMediaKind.music ? ceMusic : ceVideo;
             // These events exist only when settings.hasEvents was set during establishEvents,
             // hence the key check.
             if (owner.Events.ContainsKey(playType)) owner.Events[playType].Trigger();
@@ -540,7 +540,7 @@ namespace SOLNOTEC.SDK.Device
 
         public void updateUIInitialize()
         {
-            onConsole?.Invoke("" + consoleDriverBegin + device.Name + " - Update UI Initial " + settings.uiTitle);
+            onConsole?.Invoke(consoleDriverBegin + device.Name + " - Update UI Initial " + settings.uiTitle);
             using (owner.Base.PropertyChangeTracker.StartBatchedUpdate(false))
             {
                 ((SOLNOTECProperty<string>)owner.Properties[ePropTitleDesc]).Value = settings.uiTitle;
@@ -582,7 +582,7 @@ namespace SOLNOTEC.SDK.Device
                 // Update
                 update();
             }
-            catch (Exception _) { onException?.Invoke("Updating " + device.Name + " UI...", _); }
+            catch (Exception ex) { onException?.Invoke("Updating " + device.Name + " UI...", ex); }
         }
 
         void enableDisableChanged(bool state)
