@@ -41,7 +41,7 @@ namespace SOLNOTEC.License
         private SOLNOTECFileFlag triggerProgram;
         private SOLNOTECFileFlag triggerAssembly;
 
-        private SOLNOTECPolling onPoll;
+        private SOLNOTECPolling poller;
         private bool alsoOnState = false;
         public bool isOn => _isOn;
 
@@ -71,7 +71,7 @@ namespace SOLNOTEC.License
         {
             onConsole?.Invoke("Turning off debug...");
             myDisposed = true;
-            onPoll?.Dispose();
+            poller?.Dispose();
             triggerProgram?.Dispose();
             triggerAssembly?.Dispose();
             Logger?.Stop();
@@ -104,11 +104,11 @@ namespace SOLNOTEC.License
             if (alsoOn == null) { return; }
             // Polling exists only if alsoOn was assigned before Start. Assigning it afterwards is
             // never polled.
-            onPoll = new SOLNOTECPolling();
-            onPoll.lowPriority = false;
-            onPoll.onException = checkFlags;
-            onPoll.onTimedout = pollIt;
-            onPoll.Start(30);
+            poller = new SOLNOTECPolling();
+            poller.lowPriority = false;
+            poller.onException = pollException;
+            poller.onTimedout = pollIt;
+            poller.Start(30);
             // Polls once right away so a true alsoOn takes effect without waiting 30 seconds.
             pollIt();
         }
@@ -168,9 +168,8 @@ namespace SOLNOTEC.License
         private void startLogger()
         {
             Logger.Start();
-            // The delegate type selects the checkFlags(string) overload, so display messages are
-            // printed to the console. A handler assigned elsewhere is kept.
-            if (Logger.displayMessage == null) { Logger.displayMessage = checkFlags; }
+            // Display messages are printed to the console. A handler assigned elsewhere is kept.
+            if (Logger.displayMessage == null) { Logger.displayMessage = printMessage; }
         }
 
         private void exception(string message, Exception ex)
@@ -189,14 +188,14 @@ namespace SOLNOTEC.License
         /// <summary>
         /// Polling exceptions are forwarded unchanged to onException.
         /// </summary>
-        private void checkFlags(string b, Exception e)
+        private void pollException(string message, Exception ex)
         {
-            onException?.Invoke(b, e);
+            onException?.Invoke(message, ex);
         }
 
-        private void checkFlags(string b)
+        private void printMessage(string message)
         {
-            CrestronConsole.PrintLine(driverModule + ": (v:" + driverVersion + ") " + b);
+            CrestronConsole.PrintLine(driverModule + ": (v:" + driverVersion + ") " + message);
         }
     }
 }

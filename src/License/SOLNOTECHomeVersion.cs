@@ -1,5 +1,4 @@
 using Crestron.SimplSharp;
-using Newtonsoft.Json.Serialization;
 using System;
 using System.Text.RegularExpressions;
 
@@ -81,12 +80,12 @@ namespace SOLNOTEC.License
             {
                 string buffer = string.Empty;
 
-                // _status is only logged. Whether the version is taken depends solely on the regex
+                // status is only logged. Whether the version is taken depends solely on the regex
                 // match.
-                bool _status = CrestronConsole.SendControlSystemCommand("version", ref buffer);
+                bool status = CrestronConsole.SendControlSystemCommand("version", ref buffer);
 
                 Match match = versionStringMatch(buffer);
-                onConsole?.Invoke($"Pull: {_status}, Version Match: {match.Success}");
+                onConsole?.Invoke($"Pull: {status}, Version Match: {match.Success}");
 
                 // Didn't like the result of that call.
                 if (!match.Success) { return; }
@@ -107,17 +106,17 @@ namespace SOLNOTEC.License
             // We use two "key words" if two command processing interfaces are used:
             // "version string:TSW-760 L1Comm(1018):$version string:2.12.547"
             // "properties:model:TSW-760,id:,version:1.37.399,prefix:,default:0, L1Comm(1018):$properties"
-            Match _v = Match.Empty;
+            Match match = Match.Empty;
             // Keys are tried in order, and the first key that matches wins.
             foreach (string key in new string[] { "version string", "version" })
             {
                 // Example: "version:1.37.399," gives group 1 "1.37.399", group 2 "1" and group 3
                 // "37". Group 1 stops at whitespace or a comma. A null buffer is searched as
                 // empty.
-                _v = Regex.Match(buffer ?? string.Empty, Regex.Escape(key) + @"\s*:\s*((\d+)\.(\d+)[^\s,]*)");
-                if (_v.Success) { break; }
+                match = Regex.Match(buffer ?? string.Empty, Regex.Escape(key) + @"\s*:\s*((\d+)\.(\d+)[^\s,]*)");
+                if (match.Success) { break; }
             }
-            return _v;
+            return match;
         }
     }
 }
