@@ -6,7 +6,7 @@ using System.Reflection;
 namespace SOLNOTEC.License
 {
     /// <summary>
-    /// A new class that logs messages to either console, or a file, through <see cref="SOLNOTECLogger"/> APIs.
+    /// Logs messages to either console, or a file, through <see cref="SOLNOTECLogger"/> APIs.
     /// </summary>
     public class SOLNOTECDebugSwitch : IDisposable
     {
