@@ -106,7 +106,7 @@ namespace SOLNOTEC.License
             // never polled.
             poller = new SOLNOTECPolling();
             poller.lowPriority = false;
-            poller.onException = pollException;
+            poller.onException = exception;
             poller.onTimedout = pollIt;
             poller.Start(30);
             // Polls once right away so a true alsoOn takes effect without waiting 30 seconds.
@@ -183,14 +183,6 @@ namespace SOLNOTEC.License
         private void checkFlags(bool b)
         {
             checkFlags();
-        }
-
-        /// <summary>
-        /// Polling exceptions are forwarded unchanged to onException.
-        /// </summary>
-        private void pollException(string message, Exception ex)
-        {
-            onException?.Invoke(message, ex);
         }
 
         private void printMessage(string message)
