@@ -133,15 +133,7 @@ namespace SOLNOTEC.Devices
                 var jsonSet = new CrestronHomeJSONSetLights();
                 jsonSet.lights.AddRange(lights.Select(light => new CrestronHomeJSONSetLight { id = light.LightID, level = level, time = time }));
 
-                var body = JsonConvert.SerializeObject(jsonSet);
-
-                var jsonState = getJSON(web =>
-                {
-                    web.sendString(null, "/lights/SetState", body, null, "application/json");
-                    return web.getContentJSON<CrestronHomeJSONSetState>();
-                }, "/lights/SetState", _linkID);
-
-                setNLights(jsonState, string.Join(",", lights.Select(light => light.Name)));
+                setState("/lights/SetState", jsonSet, string.Join(",", lights.Select(light => light.Name)));
             }
             catch (Exception ex)
             {
@@ -161,20 +153,28 @@ namespace SOLNOTEC.Devices
                 var jsonSet = new CrestronHomeJSONSetShades();
                 jsonSet.shades.AddRange(shades.Select(shade => new CrestronHomeJSONSetShade { id = shade.ShadeID, position = position }));
 
-                var body = JsonConvert.SerializeObject(jsonSet);
-
-                var jsonState = getJSON(web =>
-                {
-                    web.sendString(null, "/shades/SetState", body, null, "application/json");
-                    return web.getContentJSON<CrestronHomeJSONSetState>();
-                }, "/shades/SetState", _linkID);
-
-                setNLights(jsonState, string.Join(",", shades.Select(shade => shade.Name)));
+                setState("/shades/SetState", jsonSet, string.Join(",", shades.Select(shade => shade.Name)));
             }
             catch (Exception ex)
             {
                 onException?.Invoke($"{nameof(setShades)} Exception", ex);
             }
+        }
+
+        /// <summary>
+        /// Posts a set-state body to call and reports its status through setNLights.
+        /// </summary>
+        private void setState(string call, object jsonSet, string names)
+        {
+            var body = JsonConvert.SerializeObject(jsonSet);
+
+            var jsonState = getJSON(web =>
+            {
+                web.sendString(null, call, body, null, "application/json");
+                return web.getContentJSON<CrestronHomeJSONSetState>();
+            }, call, _linkID);
+
+            setNLights(jsonState, names);
         }
     }
 }
